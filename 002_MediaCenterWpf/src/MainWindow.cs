@@ -294,7 +294,7 @@ namespace MediaCenter.Wpf
 			_projectRoot = ResolveProjectRoot();
 			// The host DLL path is fixed under the project root's Release build output folder. If
 			// that build is missing, the path points at a file that does not exist.
-			_hostDllPath = System.IO.Path.Combine(_projectRoot, "Host", "bin", "Release", "netcoreapp2.2", "MediaCenter.Host.dll");
+			_hostDllPath = System.IO.Path.Combine(_projectRoot, "Host", "bin", "Release", "net10.0", "MediaCenter.Host.dll");
 
 			Title = "Media Center";
 			Width = 1440;
