@@ -1058,7 +1058,9 @@ VALUES ($section, $kind, $key, $title, $summary, $year, $genres, $source, $sourc
         {
             try
             {
-                var url = "https://www.omdbapi.com/?apikey=" + Uri.EscapeDataString(apiKey) +
+                // MEDIACENTER_OMDB_URL points the lookups at another base address, such as a local stand-in.
+                var baseUrl = Environment.GetEnvironmentVariable("MEDIACENTER_OMDB_URL");
+                var url = (string.IsNullOrWhiteSpace(baseUrl) ? "https://www.omdbapi.com/" : baseUrl) + "?apikey=" + Uri.EscapeDataString(apiKey) +
                           "&type=movie&plot=short&t=" + Uri.EscapeDataString((title ?? "").Trim());
 
                 if (!string.IsNullOrWhiteSpace(year))
