@@ -27,23 +27,36 @@ namespace MediaCenter.Wpf
             app.Run(new MainWindow());
         }
 
+        private static readonly object LogLock = new object();
+
         private static void WriteCrashLog(string label, Exception exception)
         {
-            // Logging must never throw from inside a crash handler, so every failure here is
-            // swallowed.
+            AppendLog(ResolveProjectRoot(), label + ": " + (exception == null ? "Unknown exception." : exception.ToString()));
+        }
+
+        /// <summary>
+        /// Appends one timestamped line to data/ui.log, the log the window writes too. Worker
+        /// threads log as well, so the writes are serialised.
+        /// </summary>
+        internal static void AppendLog(string projectRoot, string message)
+        {
+            // Logging must never throw, even from inside a crash handler, so every failure here
+            // is swallowed.
             try
             {
-                string projectRoot = ResolveProjectRoot();
                 string logPath = Path.Combine(projectRoot, "data", "ui.log");
-                Directory.CreateDirectory(Path.GetDirectoryName(logPath));
-                File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + label + ": " + (exception == null ? "Unknown exception." : exception.ToString()) + Environment.NewLine);
+                lock (LogLock)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(logPath));
+                    File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message + Environment.NewLine);
+                }
             }
             catch
             {
             }
         }
 
-        private static string ResolveProjectRoot()
+        internal static string ResolveProjectRoot()
         {
             DirectoryInfo current = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (current != null)

@@ -65,6 +65,9 @@ namespace MediaCenter.Wpf
                 public int SizeOfData;
             }
 
+            [DllImport("user32.dll")]
+            private static extern int SetWindowCompositionAttribute(IntPtr hwnd, ref WindowCompositionAttributeData data);
+
             public ChromeOverlayWindow()
             {
                 WindowStyle = WindowStyle.None;
@@ -480,84 +483,6 @@ namespace MediaCenter.Wpf
             public DateTime StartUtc;
             public double DurationSeconds;
             public ScaleTransform ScaleTransform;
-        }
-
-        /// <summary>
-        /// Async void event handler: an exception after the await is not caught by the caller.
-        /// </summary>
-        private async void OnWindowLoaded(object sender, RoutedEventArgs e)
-        {
-            Activate();
-            Focus();
-            Keyboard.Focus(this);
-            UpdateSelection();
-            ApplyPalette("HOME");
-            var splashTimer = new DispatcherTimer();
-            // The splash overlay fades out after 4.1 seconds no matter how long the host probe
-            // below takes.
-            splashTimer.Interval = TimeSpan.FromMilliseconds(4100);
-            splashTimer.Tick += (s, ev) =>
-            {
-                splashTimer.Stop();
-                FadeOutStartupOverlay();
-            };
-            splashTimer.Start();
-            PlaySoundFile(_startupSoundPath, "startup", 620);
-            _statusText.Text = "Initializing local Media Center data...";
-            // ProbeHost runs off the UI thread; the status text is updated after the await, back
-            // on the dispatcher.
-            var result = await Task.Run(() => ProbeHost());
-            _statusText.Text = result;
-            // Config is loaded only after the probe, so the chrome and cursor setup below read the
-            // loaded settings.
-            EnsureLocalConfigLoaded();
-            InitializeCursorBehavior();
-            EnsureChromeWindows();
-            UpdateVolumeVisual();
-            UpdateMediaControlGlyph();
-            UpdateMediaControlsVisibility();
-            UpdateChromeWindowPositions();
-            UpdateSearchKeyboardOverlay();
-            RefreshScanStatusBubble();
-            // Focus is taken again at the end, since showing the chrome windows during startup can
-            // move it elsewhere.
-            Activate();
-            Focus();
-            Keyboard.Focus(this);
-        }
-
-        private async void OpenScreen(string screenName)
-        {
-            // Each call takes a new sequence number; a later call makes an earlier one stale while
-            // it waits.
-            _screenLoadSequence += 1;
-            var requestId = _screenLoadSequence;
-            _currentScreen = screenName;
-            _inScreen = true;
-            _screenLogoFocused = false;
-            _backButtonFocused = false;
-            _homeView.Visibility = Visibility.Collapsed;
-            _screenView.Visibility = Visibility.Visible;
-            _breadcrumbText.Text = "MEDIA CENTER > " + screenName;
-            ApplyPalette(screenName);
-            ApplyPlaybackChromeState();
-            ShowLoadingState(screenName);
-            _statusText.Text = "Loading " + ToTitleCase(screenName) + "...";
-
-            // Short delay so the loading state is shown before rendering; rapid navigation during
-            // it is resolved by the check below.
-            await Task.Delay(420);
-
-            // Render only if no newer OpenScreen started, the user is still in a screen, and that
-            // screen is still this one (case-insensitive); otherwise a stale render would replace
-            // the current view.
-            if (requestId != _screenLoadSequence || !_inScreen || !string.Equals(_currentScreen, screenName, StringComparison.OrdinalIgnoreCase))
-            {
-                return;
-            }
-
-            RenderScreen(screenName);
-            _statusText.Text = ToTitleCase(screenName) + " opened.";
         }
     }
 }

@@ -661,7 +661,7 @@ namespace MediaCenter.Wpf
                 border.MouseLeftButtonUp += delegate
                 {
                     _settingsSelectedIndex = rowIndex;
-                    ActivateSettingsItem(_settingsItems[rowIndex]);
+                    BeginActivateSettingsItem();
                     UpdateSettingsScreenVisuals();
                 };
 

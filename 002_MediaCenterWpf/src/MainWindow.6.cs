@@ -599,7 +599,7 @@ public partial class MainWindow : Window
         {
             _settingsScreensaverOptionsFocused = true;
             _settingsScreensaverOptionIndex = index;
-            PlayNavigationSound(confirm: true);
+            PlaySoundFile(_selectSoundPath, "select", 560);
             // A click always steps forward, the same as pressing Enter.
             ApplyScreensaverOptionDelta(1);
         };
@@ -635,6 +635,42 @@ public partial class MainWindow : Window
                 shadow.Color = Colors.White;
             }
         }
+    }
+
+    /// <summary>
+    /// The idle times offered, in seconds; 20 is the default.
+    /// </summary>
+    private static readonly int[] ScreensaverSecondOptions = { 10, 20, 30, 60, 120, 300 };
+
+    /// <summary>
+    /// The styles ShowScreensaverOverlay can build, in cycling order; the first is the default.
+    /// </summary>
+    private static readonly string[] ScreensaverStyleOptions = { "Photo Collage", "Spectrum Bars", "Orbit", "Floating" };
+
+    /// <summary>
+    /// A blank or unknown saved style counts as the default, Photo Collage.
+    /// </summary>
+    private int GetCurrentScreensaverStyleIndex()
+    {
+        var style = _localConfig == null ? null : _localConfig.ScreensaverStyle;
+        return Math.Max(0, Array.FindIndex(ScreensaverStyleOptions, option => string.Equals(option, style, StringComparison.OrdinalIgnoreCase)));
+    }
+
+    /// <summary>
+    /// The value column shows the last word of the style, such as "Collage".
+    /// </summary>
+    private string GetShortScreensaverStyleName()
+    {
+        return ScreensaverStyleOptions[GetCurrentScreensaverStyleIndex()].Split(' ').Last();
+    }
+
+    private void CycleScreensaverStyle(int direction)
+    {
+        // Wraps in both directions, as CycleScreensaverSeconds does.
+        var currentIndex = (GetCurrentScreensaverStyleIndex() + direction + ScreensaverStyleOptions.Length) % ScreensaverStyleOptions.Length;
+        _localConfig.ScreensaverStyle = ScreensaverStyleOptions[currentIndex];
+        SaveLocalConfig();
+        UpdateSettingsScreenVisuals();
     }
 
     private string GetScreensaverSecondsDisplay()
@@ -721,9 +757,10 @@ public partial class MainWindow : Window
 
         if (item.Id == "sounds")
         {
-            // This toggle is only held in memory; unlike the other settings it is not written with
-            // SaveLocalConfig.
+            // Each toggle is written to the local config immediately, as the other settings are.
             _navigationSoundsEnabled = !_navigationSoundsEnabled;
+            _localConfig.NavigationSounds = _navigationSoundsEnabled;
+            SaveLocalConfig();
             _statusText.Text = _navigationSoundsEnabled ? "Navigation sounds turned on." : "Navigation sounds turned off.";
             UpdateSettingsScreenVisuals();
             BuildSettingsItems();
@@ -772,29 +809,28 @@ public partial class MainWindow : Window
 
         if (item.Id == "scan")
         {
+            // Ignores repeated activation while a scan is running, so only one scan runs at a
+            // time.
+            if (_scanInProgress)
+            {
+                return;
+            }
+
             _statusText.Text = "Starting library scan...";
             _settingsDescriptionBody.Text = "Scanning your media libraries now." + Environment.NewLine + Environment.NewLine +
                 "Please wait a moment. This can finish quickly or take a little while on larger folders.";
-            // The visible library is refreshed before the scan command runs, so it shows data from
-            // before the scan.
-            RefreshVisibleLibraryAfterScanRequest(delay: false);
             BuildSettingsItems();
-            UpdateSettingsScreenVisuals();
-            // Set after BuildSettingsItems and the first redraw, so the row only shows
-            // "Running..." on the redraw after the command returns. Nothing shown here sets it
-            // back to false.
             _scanInProgress = true;
-            // Runs synchronously on the UI thread despite the async method, so the window is
-            // blocked until the helper process exits.
-            var commandResult = RunHostProcess("scan");
-            if (commandResult.ExitCode != 0)
-            {
-                _statusText.Text = string.IsNullOrWhiteSpace(commandResult.StdErr) ? "Library scan failed." : commandResult.StdErr;
-            }
-            else
-            {
-                _statusText.Text = "Library scan started. Your screen will refresh when it finishes.";
-            }
+            UpdateSettingsScreenVisuals();
+            BeginScanStatusPolling();
+            // The scan runs on a pool thread so the UI stays responsive; code after the await
+            // resumes on the UI thread, where the status text and visuals can be updated.
+            _statusText.Text = await Task.Run<string>(ch);
+            _scanInProgress = false;
+            EndScanStatusPolling();
+            // The user may have moved to a library screen while the scan ran; it shows the new
+            // data now.
+            RefreshVisibleLibraryAfterScanRequest(delay: false);
             UpdateSettingsScreenVisuals();
             return;
         }
@@ -808,6 +844,107 @@ public partial class MainWindow : Window
         _settingsScreensaverOptionsFocused = false;
         BuildLibrariesDetailPane();
         BuildSettingsItems();
+    }
+
+    /// <summary>
+    /// The library scan, run on a pool thread: it touches no UI and returns the status line.
+    /// </summary>
+    private string ch()
+    {
+        var commandResult = RunHostProcess("scan");
+        if (commandResult.ExitCode != 0)
+        {
+            return string.IsNullOrWhiteSpace(commandResult.StdErr) ? "Library scan failed." : commandResult.StdErr;
+        }
+        return "Library scan complete.";
+    }
+
+    /// <summary>
+    /// Shows the host's progress while a scan runs: the host writes its current stage to
+    /// data/scan-status.txt, and the bubble shows it.
+    /// </summary>
+    private void BeginScanStatusPolling()
+    {
+        if (_scanStatusTimer == null)
+        {
+            _scanStatusTimer = new DispatcherTimer
+            {
+                Interval = TimeSpan.FromMilliseconds(750)
+            };
+            _scanStatusTimer.Tick += delegate
+            {
+                try
+                {
+                    // The host rewrites the file at every stage, so it is read with shared access.
+                    using var stream = new FileStream(Path.Combine(_projectRoot, "data", "scan-status.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                    using var reader = new StreamReader(stream);
+                    _scanStatusMessage = reader.ReadToEnd().Trim();
+                }
+                catch (IOException)
+                {
+                }
+                RefreshScanStatusBubble();
+            };
+        }
+        _scanStatusMessage = "Starting library scan...";
+        RefreshScanStatusBubble();
+        _scanStatusTimer.Start();
+    }
+
+    private void EndScanStatusPolling()
+    {
+        _scanStatusTimer?.Stop();
+        _scanStatusMessage = string.Empty;
+        RefreshScanStatusBubble();
+    }
+
+    /// <summary>
+    /// The bubble shows while a scan runs or a message is held, except under minimal video
+    /// chrome. It never calls ApplyPlaybackChromeState, which calls it.
+    /// </summary>
+    private void RefreshScanStatusBubble()
+    {
+        if (_scanStatusBubble == null)
+        {
+            return;
+        }
+        var visible = (_scanInProgress || !string.IsNullOrWhiteSpace(_scanStatusMessage)) && !(IsVideoPlaybackActive() && _videoPlaybackChromeHidden);
+        _scanStatusBubble.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+        _scanStatusText.Text = string.IsNullOrWhiteSpace(_scanStatusMessage) ? "Scanning library..." : _scanStatusMessage;
+        SpinForever(_scanStatusSpinnerRotate, visible);
+    }
+
+    /// <summary>
+    /// Rebuilds the movies or library screen on show so it reads the scanned data, keeping the
+    /// library's browse position and, clamped, its selection. Other screens are left alone.
+    /// </summary>
+    private async void RefreshVisibleLibraryAfterScanRequest(bool delay)
+    {
+        if (delay)
+        {
+            await Task.Delay(1500);
+        }
+        if (!_inScreen)
+        {
+            return;
+        }
+        if (string.Equals(_currentScreen, "MOVIES", StringComparison.OrdinalIgnoreCase))
+        {
+            _screenContentHost.Children.Clear();
+            _screenContentHost.Children.Add(BuildMoviesScreen());
+            UpdateMovieSelectionVisuals();
+        }
+        else if (_currentScreen is "MUSIC" or "TV" or "AUDIOBOOKS" or "PHOTOS")
+        {
+            var selectedIndex = _librarySelectedIndex;
+            _screenContentHost.Children.Clear();
+            _screenContentHost.Children.Add(BuildLibraryRailScreen(_currentScreen));
+            if (_libraryItems.Count > 0)
+            {
+                _librarySelectedIndex = Math.Max(0, Math.Min(_libraryItems.Count - 1, selectedIndex));
+                UpdateLibrarySelectionVisuals();
+            }
+        }
     }
 
     /// <summary>
@@ -883,6 +1020,25 @@ public partial class MainWindow : Window
             row.Children.Add(value);
             _settingsDetailHost.Children.Add(row);
         }
+    }
+
+    /// <summary>
+    /// The media roots the host scan uses; a blank or unknown one shows as "Not Set".
+    /// </summary>
+    private string GetLocalMediaPath(string key)
+    {
+        EnsureLocalConfigLoaded();
+        var paths = _localConfig.MediaPaths ?? new LocalMediaPaths();
+        var value = (key ?? string.Empty).ToLowerInvariant() switch
+        {
+            "movies" => paths.Movies,
+            "tv" => paths.Tv,
+            "music" => paths.Music,
+            "audiobooks" => paths.Audiobooks,
+            "photos" => paths.Photos,
+            _ => null
+        };
+        return string.IsNullOrWhiteSpace(value) ? "Not Set" : value;
     }
 
     /// <summary>
@@ -962,5 +1118,94 @@ public partial class MainWindow : Window
         // restarts.
         Mouse.OverrideCursor = null;
         RestartPlaybackInactivityTimer();
+    }
+    private void HideMouseCursor()
+    {
+        Mouse.OverrideCursor = Cursors.None;
+    }
+
+    /// <summary>
+    /// Restarts the 5-second one-shot inactivity timer, whose tick hides the cursor (when that is
+    /// on) and the video chrome. Before InitializeCursorBehavior has made it there is nothing to
+    /// restart.
+    /// </summary>
+    private void RestartPlaybackInactivityTimer()
+    {
+        if (_cursorHideTimer == null)
+        {
+            return;
+        }
+        _cursorHideTimer.Stop();
+        _cursorHideTimer.Start();
+    }
+
+    /// <summary>
+    /// Shows the cursor at once unless hiding is on; either way the countdown restarts, because
+    /// the timer also hides the video chrome.
+    /// </summary>
+    private void ApplyCursorVisibility()
+    {
+        if (_localConfig == null || !_localConfig.HideCursor)
+        {
+            Mouse.OverrideCursor = null;
+        }
+        RestartPlaybackInactivityTimer();
+    }
+
+    /// <summary>
+    /// Records pointer use without touching selection or focus.
+    /// </summary>
+    private void MarkMouseInput()
+    {
+        Mouse.OverrideCursor = null;
+        RestartPlaybackInactivityTimer();
+    }
+
+    private void HandleMouseClickActivity(object sender, MouseButtonEventArgs e)
+    {
+        // A click wakes the screensaver, unlike a move, and is used up by the wake.
+        if (_screensaverOverlay != null && _screensaverOverlay.Visibility == Visibility.Visible)
+        {
+            HideScreensaverOverlay();
+            e.Handled = true;
+            return;
+        }
+        MarkMouseInput();
+        if (IsVideoPlaybackActive())
+        {
+            RevealPlaybackChrome();
+        }
+        // As with keys, a click during playback pushes the screensaver back.
+        if (HasActivePlayback())
+        {
+            RestartScreensaverTimer();
+        }
+    }
+
+    /// <summary>
+    /// Resets the idle countdown and re-arms the 500 ms poll, which stops itself whenever the
+    /// screensaver does not apply.
+    /// </summary>
+    private void RestartScreensaverTimer()
+    {
+        _lastUserActivityUtc = DateTime.UtcNow;
+        if (_screensaverTimer == null)
+        {
+            return;
+        }
+        _screensaverTimer.Stop();
+        if (ShouldShowScreensaver())
+        {
+            _screensaverTimer.Start();
+        }
+    }
+
+    /// <summary>
+    /// Only music playback launches the screensaver, and only while the setting allows it. The
+    /// engine is tested rather than its state, because playback is armed before Play starts it.
+    /// </summary>
+    private bool ShouldShowScreensaver()
+    {
+        return _localConfig != null && _localConfig.MusicScreensaver && _audioOutput != null && _audioReader != null && !IsVideoPlaybackActive();
     }
 }

@@ -17,6 +17,9 @@ namespace MediaCenter.Wpf
     {
         private sealed partial class t
         {
+            public MainWindow ey;
+            public string section;
+
             public void ez(object s, System.Windows.Input.MouseButtonEventArgs e)
             {
                 ey.PlayCurrentLibraryCollection(section);
@@ -208,100 +211,6 @@ namespace MediaCenter.Wpf
             }
         }
 
-        private async Task ActivateSettingsItemAsync()
-        {
-            // With no settings rows there is no valid selected index to read.
-            if (_settingsItems.Count == 0)
-            {
-                return;
-            }
-
-            // Assumes the selected index is within the current item list.
-            var item = _settingsItems[_settingsSelectedIndex];
-            if (item.Id == "sounds")
-            {
-                _navigationSoundsEnabled = !_navigationSoundsEnabled;
-                _localConfig.NavigationSounds = _navigationSoundsEnabled;
-                // Each toggle is written to the local config immediately, so it persists without a
-                // separate save step.
-                SaveLocalConfig();
-                UpdateSettingsScreenVisuals();
-                return;
-            }
-
-            if (item.Id == "hide_cursor")
-            {
-                _localConfig.HideCursor = !_localConfig.HideCursor;
-                SaveLocalConfig();
-                ApplyCursorVisibility();
-                UpdateSettingsScreenVisuals();
-                return;
-            }
-
-            if (item.Id == "screensaver")
-            {
-                _settingsScreensaverOptionsFocused = true;
-                _settingsScreensaverOptionIndex = 0;
-                UpdateSettingsScreenVisuals();
-                return;
-            }
-
-            if (item.Id == "libraries")
-            {
-                UpdateSettingsScreenVisuals();
-                return;
-            }
-
-            if (item.Id == "zip")
-            {
-                // The same row toggles between starting an edit, seeded from the saved code or an
-                // empty string, and committing the draft.
-                if (_settingsZipEditing)
-                {
-                    CommitSettingsZipEdit();
-                }
-                else
-                {
-                    _settingsZipEditing = true;
-                    _settingsZipDraft = _localConfig.ZipCode ?? string.Empty;
-                    UpdateSettingsScreenVisuals();
-                }
-                return;
-            }
-
-            if (item.Id == "scan")
-            {
-                // Ignores repeated activation while a scan is running, so only one scan runs at a
-                // time.
-                if (_scanInProgress)
-                {
-                    return;
-                }
-
-                _scanInProgress = true;
-                UpdateSettingsScreenVisuals();
-                _statusText.Text = "Running native library scan...";
-                BeginScanStatusPolling();
-
-                // The scan runs on a pool thread so the UI stays responsive; code after the await
-                // resumes on the UI thread, where the status text and visuals can be updated.
-                string message = await Task.Run<string>(ch);
-
-                _scanInProgress = false;
-                EndScanStatusPolling();
-                _statusText.Text = message;
-                // Rebuilds the rows after the scan, since their content may depend on its result.
-                BuildSettingsItems();
-                UpdateSettingsScreenVisuals();
-            }
-        }
-        /// <summary>
-        /// Fire-and-forget wrapper for callers that cannot await.
-        /// </summary>
-        private async void ActivateSettingsItem()
-        {
-            await ActivateSettingsItemAsync();
-        }
         private sealed class ae
         {
             public MainWindow gm;

@@ -8,7 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
+using System.Windows.Threading;
 
 namespace MediaCenter.Wpf
 {
@@ -498,6 +500,106 @@ namespace MediaCenter.Wpf
             _selectedIcon.Text = _iconGlyphs.ContainsKey(label) ? _iconGlyphs[label] : "\uE10F";
             AnimateSelectedCard();
             UpdateOrbitLabels();
+        }
+
+        /// <summary>
+        /// Moves the rotation target by the shortest signed step to the selected index, so going
+        /// from the last item to the first turns one step forward rather than all the way back.
+        /// </summary>
+        private void StartMenuRotationAnimation()
+        {
+            int count = _menuItems.Length;
+            double step = ((_selectedIndex - _menuRotationTarget) % count + count) % count;
+            if (step > count / 2.0)
+            {
+                step -= count;
+            }
+
+            _menuRotationTarget += step;
+            UpdateSelection();
+        }
+
+        /// <summary>
+        /// One frame of the menu timer: eases the position a fifth of the way to the target and
+        /// snaps once it is within 0.001. A settled menu does nothing.
+        /// </summary>
+        private void AnimateMenuRotation()
+        {
+            double distance = _menuRotationTarget - _menuRotationPosition;
+            if (distance == 0)
+            {
+                return;
+            }
+
+            _menuRotationPosition = Math.Abs(distance) < 0.001 ? _menuRotationTarget : _menuRotationPosition + (distance * 0.2);
+            UpdateOrbitLabels();
+        }
+
+        /// <summary>
+        /// Places the labels on an ellipse around the selected card. The selected entry sits at the
+        /// front, behind the card, and is hidden; the others shrink and fade towards the back.
+        /// </summary>
+        private void UpdateOrbitLabels()
+        {
+            if (_menuOrbitCanvas == null || _menuLabels.Count == 0 || _menuOrbitCanvas.ActualWidth <= 0)
+            {
+                return;
+            }
+
+            int count = _menuLabels.Count;
+            double centerX = _menuOrbitCanvas.ActualWidth / 2;
+            double centerY = _menuOrbitCanvas.ActualHeight / 2;
+            for (int i = 0; i < count; i++)
+            {
+                // The offset is wrapped into [-count/2, count/2), so each label goes the short way
+                // round.
+                double offset = i - _menuRotationPosition;
+                offset -= count * Math.Floor((offset + (count / 2.0)) / count);
+                double angle = offset * 2 * Math.PI / count;
+                double depth = (Math.Cos(angle) + 1) / 2;
+                TextBlock label = _menuLabels[i];
+                label.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+                _menuLabelTranslations[i].X = centerX + (Math.Sin(angle) * _menuOrbitCanvas.ActualWidth * 0.36) - (label.DesiredSize.Width / 2);
+                _menuLabelTranslations[i].Y = centerY + (Math.Cos(angle) * _menuOrbitCanvas.ActualHeight * 0.34) - (label.DesiredSize.Height / 2);
+                _menuLabelScales[i].ScaleX = 0.7 + (0.4 * depth);
+                _menuLabelScales[i].ScaleY = 0.7 + (0.4 * depth);
+                label.Opacity = Math.Abs(offset) < 0.5 ? 0 : 0.3 + (0.6 * depth);
+            }
+        }
+
+        /// <summary>
+        /// A short pop of the card; the settle back is closure class af, run once by a one-shot
+        /// timer when the pop has ended.
+        /// </summary>
+        private void AnimateSelectedCard()
+        {
+            if (_selectedCardScale == null || _selectedCardTranslate == null)
+            {
+                return;
+            }
+
+            AnimateDouble(_selectedCardScale, ScaleTransform.ScaleXProperty, 1.06, 120);
+            AnimateDouble(_selectedCardScale, ScaleTransform.ScaleYProperty, 1.06, 120);
+            AnimateDouble(_selectedCardTranslate, TranslateTransform.YProperty, -8.0, 120);
+            DispatcherTimer settleTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
+            settleTimer.Tick += new af { gp = this, settleTimer = settleTimer }.gq;
+            settleTimer.Start();
+        }
+
+        /// <summary>
+        /// No From value, so an interrupted animation carries on from the current value.
+        /// </summary>
+        private static void AnimateDouble(Animatable target, DependencyProperty property, double to, int durationMs)
+        {
+            if (target == null)
+            {
+                return;
+            }
+
+            target.BeginAnimation(property, new DoubleAnimation(to, TimeSpan.FromMilliseconds(durationMs))
+            {
+                EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
+            });
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Media;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Json;
@@ -257,6 +258,11 @@ namespace MediaCenter.Wpf
 		private string _libraryParentKey = string.Empty;
 		private string _libraryHeaderTitle = string.Empty;
 		private int _libraryRailRows = 2;
+		/// <summary>
+		/// The section of the detail page on screen (MUSIC, TV or AUDIOBOOKS), or empty when no
+		/// detail page is shown.
+		/// </summary>
+		private string _libraryDetailMode = string.Empty;
 		private readonly Stack<LibraryBrowseState> _libraryBrowseStack = new Stack<LibraryBrowseState>();
 		private string _activePlaybackSection = string.Empty;
 		private readonly List<MovieLibraryItem> _activePlaylistItems = new List<MovieLibraryItem>();
@@ -291,7 +297,7 @@ namespace MediaCenter.Wpf
 
 		public MainWindow()
 		{
-			_projectRoot = ResolveProjectRoot();
+			_projectRoot = AppEntry.ResolveProjectRoot();
 			// The host DLL path is fixed under the project root's Release build output folder. If
 			// that build is missing, the path points at a file that does not exist.
 			_hostDllPath = System.IO.Path.Combine(_projectRoot, "Host", "bin", "Release", "net10.0", "MediaCenter.Host.dll");
@@ -419,6 +425,7 @@ namespace MediaCenter.Wpf
 
 		private async void HandleLoaded(object sender, RoutedEventArgs e)
 		{
+			Activate();
 			Focus();
 			Keyboard.Focus(this);
 			// A 16 ms interval gives about 60 ticks a second, so the menu eases from
@@ -427,11 +434,22 @@ namespace MediaCenter.Wpf
 			_menuAnimationTimer.Tick += delegate { AnimateMenuRotation(); };
 			_menuAnimationTimer.Start();
 			HideMouseCursor();
-			RestartCursorHideTimer();
+			RestartPlaybackInactivityTimer();
+			UpdateSelection();
+			ApplyPalette("HOME");
+			var splashTimer = new DispatcherTimer();
+			// The splash overlay fades out after 4.1 seconds, once its own animation has ended,
+			// no matter how long the host probe below takes.
+			splashTimer.Interval = TimeSpan.FromMilliseconds(4100);
+			splashTimer.Tick += (s, ev) =>
+			{
+				splashTimer.Stop();
+				FadeOutStartupOverlay();
+			};
+			splashTimer.Start();
 
-			// Both delays run on the UI thread through await, so the menu timer keeps ticking
-			// while the startup overlay stays up. The startup sound starts 360 ms in and the
-			// overlay begins to fade about 1.18 s after load.
+			// The await runs on the UI thread, so the menu timer keeps ticking while the startup
+			// overlay stays up. The startup sound starts 360 ms in.
 			await Task.Delay(360);
 			if (!string.IsNullOrEmpty(_startupSoundPath))
 			{
@@ -440,9 +458,154 @@ namespace MediaCenter.Wpf
 				// playing its default beep when the file is missing.
 				PlaySound(_startupSoundPath, IntPtr.Zero, SndAsync | SndFilename | SndNodefault);
 			}
-			await Task.Delay(820);
+			_statusText.Text = "Initializing local Media Center data...";
+			// ProbeHost runs off the UI thread; the status text is updated after the await, back
+			// on the dispatcher.
+			var result = await Task.Run(() => ProbeHost());
+			_statusText.Text = result;
+			// Config is loaded only after the probe, so the chrome and cursor setup below read the
+			// loaded settings.
+			EnsureLocalConfigLoaded();
+			InitializeCursorBehavior();
+			EnsureChromeWindows();
+			UpdateVolumeVisual();
+			UpdateMediaControlGlyph();
+			UpdateMediaControlsVisibility();
+			UpdateChromeWindowPositions();
+			UpdateSearchKeyboardOverlay();
+			RefreshScanStatusBubble();
+			// Focus is taken again at the end, since showing the chrome windows during startup can
+			// move it elsewhere.
+			Activate();
+			Focus();
+			Keyboard.Focus(this);
+		}
 
-			await FadeOutStartupOverlay();
+		/// <summary>
+		/// Each sound is sounds/&lt;alias&gt;.wav under the project root; a missing file leaves its
+		/// path null, which PlaySoundFile and HandleLoaded skip.
+		/// </summary>
+		private void InitializeSounds()
+		{
+			string[] paths = new[] { "move", "select", "back", "startup" }
+				.Select(name => System.IO.Path.Combine(_projectRoot, "sounds", name + ".wav"))
+				.Select(path => File.Exists(path) ? path : null)
+				.ToArray();
+			_moveSoundPath = paths[0];
+			_selectSoundPath = paths[1];
+			_backSoundPath = paths[2];
+			_startupSoundPath = paths[3];
+		}
+
+		/// <summary>
+		/// Each alias is its own MCI device, so one sound can restart while another still plays.
+		/// The device is closed once the clip has had durationMs to finish. Navigation sounds
+		/// follow the setting; the startup sound always plays.
+		/// </summary>
+		private void PlaySoundFile(string path, string alias, int durationMs)
+		{
+			if (string.IsNullOrEmpty(path) || !File.Exists(path) || (!_navigationSoundsEnabled && alias != "startup"))
+			{
+				return;
+			}
+
+			try
+			{
+				mciSendString("close " + alias, null, 0, IntPtr.Zero);
+				mciSendString("open \"" + path + "\" type waveaudio alias " + alias, null, 0, IntPtr.Zero);
+				mciSendString("play " + alias, null, 0, IntPtr.Zero);
+				DispatcherTimer closeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(durationMs) };
+				closeTimer.Tick += delegate
+				{
+					closeTimer.Stop();
+					mciSendString("close " + alias, null, 0, IntPtr.Zero);
+				};
+				closeTimer.Start();
+			}
+			catch (Exception ex)
+			{
+				AppendUiLog("sound failed: " + alias + " :: " + ex.Message);
+			}
+		}
+
+		private void AppendUiLog(string message)
+		{
+			AppEntry.AppendLog(_projectRoot, message);
+		}
+
+		/// <summary>
+		/// The settings live in the project root's config.json, the file the host reads, so
+		/// saving keeps the host's keys and adds the window's own.
+		/// </summary>
+		private void EnsureLocalConfigLoaded()
+		{
+			if (_localConfig == null)
+			{
+				UseLocalConfig(ReadLocalConfig());
+			}
+		}
+
+		/// <summary>
+		/// The await always yields to the dispatcher, so a screen's busy state paints before the
+		/// screen is built; the file is read off the UI thread until the config is loaded.
+		/// </summary>
+		private async Task TryLoadEmbeddedConfigAsync()
+		{
+			LocalConfig loaded = await Task.Run(() => _localConfig ?? ReadLocalConfig());
+			if (_localConfig == null)
+			{
+				UseLocalConfig(loaded);
+			}
+		}
+
+		private void UseLocalConfig(LocalConfig config)
+		{
+			_localConfig = config;
+			_navigationSoundsEnabled = config.NavigationSounds;
+		}
+
+		/// <summary>
+		/// A missing or unreadable file gives the defaults. Runs on worker threads too, so it
+		/// touches no UI.
+		/// </summary>
+		private LocalConfig ReadLocalConfig()
+		{
+			try
+			{
+				using (FileStream stream = File.OpenRead(System.IO.Path.Combine(_projectRoot, "config.json")))
+				{
+					LocalConfig config = new DataContractJsonSerializer(typeof(LocalConfig)).ReadObject(stream) as LocalConfig;
+					if (config != null)
+					{
+						return config;
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				AppendUiLog("config load failed: " + ex.Message);
+			}
+
+			return new LocalConfig();
+		}
+
+		/// <summary>
+		/// Callers are key and mouse handlers, so a failed write is logged rather than thrown.
+		/// </summary>
+		private void SaveLocalConfig()
+		{
+			EnsureLocalConfigLoaded();
+			try
+			{
+				using (FileStream stream = File.Create(System.IO.Path.Combine(_projectRoot, "config.json")))
+				{
+					new DataContractJsonSerializer(typeof(LocalConfig)).WriteObject(stream, _localConfig);
+				}
+			}
+			catch (Exception ex)
+			{
+				AppendUiLog("config save failed: " + ex.Message);
+			}
 		}
 	}
 }
