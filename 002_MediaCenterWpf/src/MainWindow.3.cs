@@ -107,8 +107,9 @@ namespace MediaCenter.Wpf
 
         /// <summary>
         /// Builds the same layout as the TV season page, with the same poster, Play All button and
-        /// list rail. It has the same need for a non-empty _libraryItems. Any change to one page
-        /// will usually need matching in the other.
+        /// list rail, but plays audio; it serves the music album page too. It has the same need
+        /// for a non-empty _libraryItems. Any change to one page will usually need matching in the
+        /// other.
         /// </summary>
         private UIElement BuildAudiobookDetailLayout(string section)
         {
@@ -159,11 +160,8 @@ namespace MediaCenter.Wpf
             playButton.Margin = new Thickness(0, 34, 0, 14);
             playButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             RegisterLibraryDetailActionButton(playButton);
-            playButton.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)
-            {
-                PlayCurrentVideoCollection();
-                e.Handled = true;
-            };
+            // Closure class t plays the whole list as audio, as a row click does.
+            playButton.MouseLeftButtonUp += new t { ey = this, section = section }.ez;
             leftColumn.Children.Add(playButton);
 
             Grid.SetColumn(leftColumn, 0);
@@ -306,26 +304,7 @@ namespace MediaCenter.Wpf
                 // index. This code targets the .NET Framework, where a captured for-loop variable
                 // would be shared by all the handlers.
                 int index = i;
-                Border chip = new Border
-                {
-                    Width = 36,
-                    Height = 36,
-                    Margin = new Thickness(0, 0, 6, 0),
-                    CornerRadius = new CornerRadius(18),
-                    Background = new SolidColorBrush(Color.FromArgb(22, 255, 255, 255)),
-                    BorderBrush = new SolidColorBrush(Color.FromArgb(26, 255, 255, 255)),
-                    BorderThickness = new Thickness(1),
-                    Cursor = System.Windows.Input.Cursors.Hand,
-                    Child = new TextBlock
-                    {
-                        Text = label,
-                        FontSize = 17,
-                        Foreground = new SolidColorBrush(Color.FromArgb(218, 236, 243, 248)),
-                        HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                        VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                        TextAlignment = System.Windows.TextAlignment.Center
-                    }
-                };
+                Border chip = BuildJumpChip(label);
                 // Hovering moves the jump index, but UpdateMovieJumpBarVisuals highlights a chip
                 // only while _movieJumpBarFocused is true. Without focus, hovering changes no
                 // chip's look.
@@ -339,7 +318,7 @@ namespace MediaCenter.Wpf
                 // chip.
                 chip.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)
                 {
-                    JumpMovieSelectionToLabel(label);
+                    JumpToMovieGroup(label);
                     _movieJumpBarFocused = false;
                     UpdateMovieSelectionVisuals();
                     BeginTileGridFocusAnimation();
@@ -349,6 +328,33 @@ namespace MediaCenter.Wpf
             }
 
             return jumpPanel;
+        }
+
+        /// <summary>
+        /// One round letter chip of a jump bar, used by the movie and library bars alike.
+        /// </summary>
+        private static Border BuildJumpChip(string label)
+        {
+            return new Border
+            {
+                Width = 36,
+                Height = 36,
+                Margin = new Thickness(0, 0, 6, 0),
+                CornerRadius = new CornerRadius(18),
+                Background = new SolidColorBrush(Color.FromArgb(22, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(26, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Cursor = System.Windows.Input.Cursors.Hand,
+                Child = new TextBlock
+                {
+                    Text = label,
+                    FontSize = 17,
+                    Foreground = new SolidColorBrush(Color.FromArgb(218, 236, 243, 248)),
+                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                    VerticalAlignment = System.Windows.VerticalAlignment.Center,
+                    TextAlignment = System.Windows.TextAlignment.Center
+                }
+            };
         }
 
         /// <summary>
@@ -618,6 +624,300 @@ namespace MediaCenter.Wpf
 
             overlay.Children.Add(_moviePlayer);
             return overlay;
+        }
+
+        /// <summary>
+        /// The full-screen photo viewer, collapsed until ShowPhotoViewer fills it.
+        /// </summary>
+        private Grid BuildPhotoViewerOverlay()
+        {
+            _photoViewerImage = new Image { Stretch = Stretch.Uniform, Margin = new Thickness(60, 40, 60, 130) };
+            _photoViewerCaption = new TextBlock { FontSize = 22, Foreground = Brushes.White, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            Border captionStrip = new Border
+            {
+                VerticalAlignment = System.Windows.VerticalAlignment.Bottom,
+                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                Margin = new Thickness(0, 0, 0, 36),
+                Padding = new Thickness(22, 10, 22, 10),
+                CornerRadius = new CornerRadius(18),
+                Background = new SolidColorBrush(Color.FromArgb(150, 0, 0, 0)),
+                Child = new StackPanel
+                {
+                    Children =
+                    {
+                        _photoViewerCaption,
+                        new TextBlock { Text = "← → TO BROWSE • BACKSPACE TO RETURN", FontSize = 15, Foreground = new SolidColorBrush(Color.FromArgb(142, 191, 202, 214)), Margin = new Thickness(0, 6, 0, 0) }
+                    }
+                }
+            };
+            return new Grid
+            {
+                Visibility = Visibility.Collapsed,
+                Background = new SolidColorBrush(Color.FromArgb(240, 0, 0, 0)),
+                Children = { _photoViewerImage, captionStrip }
+            };
+        }
+
+        /// <summary>
+        /// The movies screen: the host's "list movies" as a poster rail under an A-Z jump bar. The
+        /// tile and chip lists are refilled from empty, so their indexes match the new items.
+        /// </summary>
+        private UIElement BuildMoviesScreen()
+        {
+            _movieItems.Clear();
+            _movieTileBorders.Clear();
+            _movieTileScales.Clear();
+            _movieJumpBorders.Clear();
+            _movieItems.AddRange(LoadMoviesFromHost());
+            _movieSelectedIndex = 0;
+            _movieJumpBarFocused = false;
+            _movieJumpIndex = 0;
+            _movieRailRows = GetLibraryRailRows("MOVIES");
+
+            StackPanel layout = new StackPanel();
+            layout.Children.Add(BuildLibraryHeader("MOVIES"));
+            if (_movieItems.Count == 0)
+            {
+                layout.Children.Add(BuildLibraryHeader("No movies found. Run Scan Library in Settings.", 22));
+                return layout;
+            }
+
+            layout.Children.Add(BuildMovieJumpBar());
+            _movieScrollViewer = new ScrollViewer
+            {
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+                Padding = GetLibraryRailPadding("MOVIES"),
+                Content = BuildPosterRail(_movieItems.Count, _movieRailRows, i => BuildMovieTile(_movieItems[i], i))
+            };
+            layout.Children.Add(_movieScrollViewer);
+            UpdateMovieJumpBarVisuals();
+            return layout;
+        }
+
+        private static TextBlock BuildLibraryHeader(string text, double fontSize = 34)
+        {
+            return new TextBlock
+            {
+                Text = text,
+                FontSize = fontSize,
+                Foreground = Brushes.White,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                Margin = new Thickness(0, 0, 0, 14)
+            };
+        }
+
+        /// <summary>
+        /// A library screen at the current browse position (section, level, parent key), a blank
+        /// position meaning the section's root. Items are a season, book or album page, or a
+        /// poster rail with a jump bar for collections and photos. Every per-page list and focus
+        /// value is reset first, so the lists the keys and visuals index in pairs stay aligned.
+        /// </summary>
+        private UIElement BuildLibraryRailScreen(string screenName)
+        {
+            if (string.IsNullOrEmpty(_librarySection)) _librarySection = screenName;
+            if (string.IsNullOrEmpty(_libraryBrowseLevel)) _libraryBrowseLevel = GetRootLibraryLevel(screenName);
+            if (string.IsNullOrEmpty(_libraryHeaderTitle)) _libraryHeaderTitle = screenName;
+            _libraryItems.Clear();
+            _libraryTileBorders.Clear();
+            _libraryTileScales.Clear();
+            _libraryRowBorders.Clear();
+            _libraryJumpBorders.Clear();
+            _libraryDetailActionButtons.Clear();
+            _librarySelectedIndex = 0;
+            _libraryJumpBarFocused = false;
+            _libraryJumpIndex = 0;
+            _libraryDetailActionsFocused = false;
+            _libraryDetailActionIndex = -1;
+            _libraryDetailMode = string.Empty;
+            _libraryRailRows = GetLibraryRailRows(screenName);
+            _libraryItems.AddRange(LoadLibraryItemsFromHost(screenName, _libraryBrowseLevel, _libraryParentKey));
+
+            Grid layout = new Grid();
+            layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            layout.Children.Add(BuildLibraryHeader(_libraryHeaderTitle));
+            if (_libraryItems.Count == 0)
+            {
+                TextBlock empty = BuildLibraryHeader("No items found. Run Scan Library in Settings.", 22);
+                Grid.SetRow(empty, 1);
+                layout.Children.Add(empty);
+                return layout;
+            }
+
+            UIElement detailPage = IsTvSeasonDetailMode(screenName) ? BuildTvSeasonDetailLayout(screenName)
+                : IsAudiobookBookDetailMode(screenName) || IsMusicAlbumDetailMode(screenName) ? BuildAudiobookDetailLayout(screenName)
+                : null;
+            if (detailPage != null)
+            {
+                _libraryDetailMode = screenName.ToUpperInvariant();
+                _libraryScrollViewer = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, Content = detailPage };
+            }
+            else
+            {
+                StackPanel jumpPanel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+                for (int i = 0; i < 27; i++)
+                {
+                    int index = i;
+                    // Slot 0 is "#" and slots 1-26 are A-Z, the mapping HandleLibraryScreenKey uses.
+                    string label = i == 0 ? "#" : ((char)('A' + (i - 1))).ToString();
+                    Border chip = BuildJumpChip(label);
+                    chip.MouseEnter += delegate
+                    {
+                        _libraryJumpBarFocused = true;
+                        _libraryJumpIndex = index;
+                        UpdateLibraryJumpBarVisuals();
+                    };
+                    chip.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)
+                    {
+                        JumpToLibraryGroup(label);
+                        e.Handled = true;
+                    };
+                    _libraryJumpBorders.Add(chip);
+                    jumpPanel.Children.Add(chip);
+                }
+                Grid.SetRow(jumpPanel, 1);
+                layout.Children.Add(jumpPanel);
+                _libraryScrollViewer = new ScrollViewer
+                {
+                    HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden,
+                    VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
+                    Padding = GetLibraryRailPadding(screenName),
+                    Content = BuildPosterRail(_libraryItems.Count, _libraryRailRows, i => BuildLibraryTile(_libraryItems[i], i, screenName))
+                };
+            }
+            Grid.SetRow(_libraryScrollViewer, 2);
+            layout.Children.Add(_libraryScrollViewer);
+            UpdateLibrarySelectionVisuals();
+            return layout;
+        }
+
+        /// <summary>
+        /// A poster tile; its Border and ScaleTransform go into the tile lists at the same index.
+        /// Hover selects it, and a click opens a collection or plays the item.
+        /// </summary>
+        private Border BuildLibraryTile(MovieLibraryItem item, int index, string screenName)
+        {
+            ScaleTransform scale = new ScaleTransform(1.0, 1.0);
+            Grid content = new Grid();
+            content.Children.Add(new Border { Background = CreateMoviePosterBrush(item.Thumb) });
+            if (ShouldOverlayFallbackTitle(item))
+            {
+                content.Children.Add(BuildFallbackTitleOverlay(GetMovieDisplayTitle(item)));
+            }
+
+            Border border = new Border
+            {
+                Width = GetLibraryTileWidth(screenName),
+                Height = GetLibraryTileHeight(screenName),
+                Margin = GetLibraryTileMargin(screenName),
+                Background = new SolidColorBrush(Color.FromArgb(34, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(18, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                RenderTransformOrigin = new System.Windows.Point(0.5, 0.5),
+                RenderTransform = scale,
+                Cursor = System.Windows.Input.Cursors.Hand,
+                Effect = new DropShadowEffect { BlurRadius = 0, Color = GetGlowColor(screenName), ShadowDepth = 0, Opacity = 1.0 },
+                Child = content
+            };
+            border.MouseEnter += delegate
+            {
+                _librarySelectedIndex = index;
+                _libraryJumpBarFocused = false;
+                UpdateLibrarySelectionVisuals();
+            };
+            border.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)
+            {
+                _librarySelectedIndex = index;
+                ActivateLibraryItem(screenName);
+                e.Handled = true;
+            };
+            _libraryTileBorders.Add(border);
+            _libraryTileScales.Add(scale);
+            return border;
+        }
+
+        /// <summary>
+        /// One episode, chapter or track row of a detail page, appended to _libraryRowBorders at
+        /// its index. It starts with the unselected look that UpdateLibrarySelectionVisuals
+        /// restores.
+        /// </summary>
+        private Border BuildLibraryListRow(MovieLibraryItem item, int index, string section)
+        {
+            string kind = string.Equals(section, "TV", StringComparison.OrdinalIgnoreCase) ? "Episode"
+                : string.Equals(section, "AUDIOBOOKS", StringComparison.OrdinalIgnoreCase) ? "Chapter"
+                : "Track";
+            Grid content = new Grid();
+            content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(140) });
+            content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            content.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            content.Children.Add(new TextBlock { Text = kind + " " + (index + 1).ToString("00"), FontSize = 18, Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)), VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            TextBlock title = new TextBlock { Text = GetMovieDisplayTitle(item), FontSize = 21, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            Grid.SetColumn(title, 1);
+            content.Children.Add(title);
+            TextBlock detail = new TextBlock { Text = string.IsNullOrWhiteSpace(item.Subtitle) ? item.Year : item.Subtitle, FontSize = 17, Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            Grid.SetColumn(detail, 2);
+            content.Children.Add(detail);
+
+            Border row = new Border
+            {
+                Width = 760,
+                Height = 72,
+                Margin = new Thickness(0, 0, 0, 10),
+                Padding = new Thickness(20, 0, 20, 0),
+                CornerRadius = new CornerRadius(14),
+                Background = new SolidColorBrush(Color.FromArgb(34, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(24, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Cursor = System.Windows.Input.Cursors.Hand,
+                Effect = new DropShadowEffect { BlurRadius = 0, ShadowDepth = 0, Color = GetGlowColor(section), Opacity = 1 },
+                Child = content
+            };
+            row.MouseEnter += delegate
+            {
+                _librarySelectedIndex = index;
+                _libraryDetailActionsFocused = false;
+                UpdateLibrarySelectionVisuals();
+            };
+            row.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)
+            {
+                _librarySelectedIndex = index;
+                ActivateLibraryItem(section);
+                e.Handled = true;
+            };
+            _libraryRowBorders.Add(row);
+            return row;
+        }
+
+        /// <summary>
+        /// After a hover the tile grid owns the keys, so the jump bar, logo and back button let
+        /// go of focus; otherwise Enter on a still-focused logo would go home.
+        /// </summary>
+        private void SetTileGridFocus()
+        {
+            _movieJumpBarFocused = false;
+            _screenLogoFocused = false;
+            _backButtonFocused = false;
+            UpdateMovieJumpBarVisuals();
+            SetScreenLogoGlow(false);
+            SetBackButtonHighlight(false);
+        }
+
+        /// <summary>
+        /// A short pulse of the selected tile when focus moves from the jump bar to the grid. The
+        /// animation does not hold its end value, so the scale the selection visuals set returns.
+        /// </summary>
+        private void BeginTileGridFocusAnimation()
+        {
+            if (_movieSelectedIndex < 0 || _movieSelectedIndex >= _movieTileScales.Count)
+            {
+                return;
+            }
+
+            DoubleAnimation pulse = new DoubleAnimation(1.028, 1.06, TimeSpan.FromMilliseconds(140)) { AutoReverse = true, FillBehavior = FillBehavior.Stop };
+            _movieTileScales[_movieSelectedIndex].BeginAnimation(ScaleTransform.ScaleXProperty, pulse);
+            _movieTileScales[_movieSelectedIndex].BeginAnimation(ScaleTransform.ScaleYProperty, pulse);
         }
 
         /// <summary>

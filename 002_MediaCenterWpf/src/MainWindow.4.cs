@@ -81,6 +81,50 @@ namespace MediaCenter.Wpf {
         }
 
         /// <summary>
+        /// Shows the library's photo at index full screen. The viewer reuses the library selection
+        /// as its position, so the rail behind it follows.
+        /// </summary>
+        private void ShowPhotoViewer(int index) {
+            if (_photoViewerOverlay == null || index < 0 || index >= _libraryItems.Count) return;
+
+            _librarySelectedIndex = index;
+            var item = _libraryItems[index];
+            // The original file first; its cached thumbnail stands in when it cannot be read.
+            _photoViewerImage.Source = LoadMediaCenterImage(item.Path) ?? LoadMediaCenterImage(item.Thumb);
+            if (_photoViewerImage.Source == null) {
+                _statusText.Text = "Photo not found: " + item.Path;
+            }
+            _photoViewerCaption.Text = GetMovieDisplayTitle(item) + "  (" + (index + 1) + " of " + _libraryItems.Count + ")";
+            EnsureScreenOverlayChildren();
+            _photoViewerOverlay.Visibility = Visibility.Visible;
+            _breadcrumbText.Text = "MEDIA CENTER > PHOTOS > VIEWER";
+            UpdateLibrarySelectionVisuals();
+        }
+
+        /// <summary>
+        /// Safe to call when the viewer is not showing; it plays no sound, because opening a
+        /// screen and going home call it too.
+        /// </summary>
+        private void HidePhotoViewer() {
+            if (_photoViewerOverlay == null) return;
+
+            _photoViewerOverlay.Visibility = Visibility.Collapsed;
+            _photoViewerImage.Source = null;
+            UpdateActiveScreenBreadcrumb();
+        }
+
+        /// <summary>
+        /// Steps stop at either end of the list, as in the movie details overlay.
+        /// </summary>
+        private void StepPhotoViewer(int direction) {
+            var next = _librarySelectedIndex + direction;
+            if (next < 0 || next >= _libraryItems.Count) return;
+
+            ShowPhotoViewer(next);
+            PlaySoundFile(_moveSoundPath, "move", 420);
+        }
+
+        /// <summary>
         /// Returns true when the key was consumed. The checks run in priority order: playback
         /// overlay, then details overlay, then the jump bar, then the tile grid. Each visible layer
         /// swallows its own keys, and any other key returns false so the caller can handle it.
@@ -279,7 +323,7 @@ namespace MediaCenter.Wpf {
             StopActiveMedia(false);
 
             try {
-                EnsureMovieOverlayChildren();
+                EnsureScreenOverlayChildren();
                 HideMovieDetailsOverlay();
                 _moviePlayer.Stop();
                 _moviePlayer.Source = null;
@@ -425,6 +469,30 @@ namespace MediaCenter.Wpf {
             _libraryDetailActionButtons.Add(button);
         }
 
+        /// <summary>
+        /// Hover focus for a detail page's action button; a hover on a page that is gone, or on a
+        /// stale button, is ignored.
+        /// </summary>
+        private void SetLibraryDetailActionIndex(string mode, int index) {
+            if (string.IsNullOrEmpty(mode) || index < 0 || index >= _libraryDetailActionButtons.Count) return;
+
+            _libraryDetailActionsFocused = true;
+            _libraryDetailActionIndex = index;
+            UpdateLibraryDetailActionVisuals();
+        }
+
+        /// <summary>
+        /// Focus and feedback only: each button's own click handler, added after this one, runs
+        /// its action, so the action runs once per click or Enter.
+        /// </summary>
+        private void HandleLibraryDetailAction(bool confirm) {
+            if (string.IsNullOrEmpty(_libraryDetailMode) || _libraryDetailActionIndex < 0 || _libraryDetailActionIndex >= _libraryDetailActionButtons.Count) return;
+
+            _libraryDetailActionsFocused = true;
+            UpdateLibraryDetailActionVisuals();
+            if (confirm) PlaySoundFile(_selectSoundPath, "select", 560);
+        }
+
         private void UpdateActiveScreenBreadcrumb() {
             if (_breadcrumbText == null) return;
             _breadcrumbText.Text = "MEDIA CENTER > " + _currentScreen;
@@ -484,6 +552,10 @@ namespace MediaCenter.Wpf {
                     _audioOutput.Dispose();
                 } catch { }
                 _audioOutput = null;
+                // With the handler detached the stop event seldom arrives to clear the flag, and a
+                // flag left set would swallow the next track's natural end. A late event finds no
+                // finished reader and does not advance.
+                _manualAudioStop = false;
             }
 
             if (_audioReader != null) {
@@ -502,25 +574,12 @@ namespace MediaCenter.Wpf {
         }
 
         /// <summary>
-        /// NAudio may raise this off the UI thread, so the work is marshalled to the dispatcher.
-        /// The stop flag is read when the queued action runs, not when the event fires. An error
-        /// stops everything, and a normal end advances by one.
+        /// NAudio may raise this off the UI thread, so the work is marshalled to the dispatcher,
+        /// where closure class x handles it: an error stops everything, and only a track that
+        /// played to its end advances the playlist.
         /// </summary>
         private void HandleAudioPlaybackStopped(object sender, StoppedEventArgs e) {
-            this.Dispatcher.BeginInvoke(new Action(delegate {
-                if (_manualAudioStop) {
-                    return;
-                }
-
-                if (e != null && e.Exception != null) {
-                    AppendUiLog("audio playback stopped with error: " + e.Exception);
-                    _statusText.Text = "Audio playback failed: " + e.Exception.Message;
-                    StopActiveMedia(false);
-                    return;
-                }
-
-                AdvancePlaylist(1);
-            }), DispatcherPriority.Background);
+            this.Dispatcher.BeginInvoke(new Action(new x { fj = this, e = e }.fk), DispatcherPriority.Background);
         }
 
         /// <summary>

@@ -43,6 +43,149 @@ namespace MediaCenter.Wpf
             }
         }
 
+        /// <summary>
+        /// A collapsed full-window layer; ShowScreensaverOverlay fills its canvas with the visuals
+        /// of the configured style.
+        /// </summary>
+        private Grid BuildScreensaverOverlay()
+        {
+            _screensaverCanvas = new Canvas { ClipToBounds = true };
+            _screensaverSpawnTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1800) };
+            _screensaverSpawnTimer.Tick += (s, e) => SpawnScreensaverPhoto();
+            return new Grid
+            {
+                Visibility = Visibility.Collapsed,
+                Background = Brushes.Black,
+                Children = { _screensaverCanvas }
+            };
+        }
+
+        private void ShowScreensaverOverlay()
+        {
+            if (_screensaverOverlay == null || _screensaverOverlay.Visibility == Visibility.Visible)
+            {
+                return;
+            }
+
+            _screensaverVisuals.Clear();
+            _screensaverCanvas.Children.Clear();
+            _screensaverOverlay.Visibility = Visibility.Visible;
+            // The canvas has no size while collapsed, and the visuals are placed from its size.
+            _screensaverOverlay.UpdateLayout();
+            var width = _screensaverCanvas.ActualWidth;
+            var height = _screensaverCanvas.ActualHeight;
+            var style = GetCurrentScreensaverStyleIndex();
+            if (style == 0)
+            {
+                if (_screensaverPhotoPool.Count == 0)
+                {
+                    // Photos from the library first, then the art of whatever is queued.
+                    _screensaverPhotoPool.AddRange(LoadLibraryItemsFromHost("PHOTOS", string.Empty, string.Empty).Select(item => item.Thumb).Where(thumb => !string.IsNullOrWhiteSpace(thumb)));
+                    if (_screensaverPhotoPool.Count == 0)
+                    {
+                        _screensaverPhotoPool.AddRange(_activePlaylistItems.Select(item => item.Thumb).Where(thumb => !string.IsNullOrWhiteSpace(thumb)));
+                    }
+                }
+                SpawnScreensaverPhoto();
+                _screensaverSpawnTimer.Start();
+            }
+            else if (style == 1)
+            {
+                // 32 bars, one per spectrum level, growing up from a common baseline.
+                var barWidth = width / 40;
+                for (var i = 0; i < _audioSpectrumLevels.Length; i++)
+                {
+                    var bar = new Border { Width = barWidth * 0.8, Height = 18, CornerRadius = new CornerRadius(barWidth * 0.2), Background = Brushes.White };
+                    Canvas.SetLeft(bar, (width - (barWidth * _audioSpectrumLevels.Length)) / 2 + (i * barWidth));
+                    Canvas.SetTop(bar, (height * 0.8) - 18);
+                    AddScreensaverVisual(new ScreensaverVisualState { Element = bar, AnimateHeight = true, UseSpectrum = true, UseSpectrumOpacity = true, SpectrumIndex = i, BaseValue = 18, Amplitude = height * 0.55, AnchorBottom = height * 0.8 });
+                }
+            }
+            else if (style == 2)
+            {
+                // Glowing dots circling the centre; each follows its own spectrum level.
+                for (var i = 0; i < 12; i++)
+                {
+                    var scale = new ScaleTransform(1, 1);
+                    var dot = new Border { Width = 34, Height = 34, CornerRadius = new CornerRadius(17), Background = Brushes.White, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = scale, Effect = new DropShadowEffect { BlurRadius = 24, ShadowDepth = 0, Color = Colors.White } };
+                    var radius = 0.18 + (0.06 * (i % 3));
+                    AddScreensaverVisual(new ScreensaverVisualState { Element = dot, Orbital = true, OrbitCenterX = width / 2, OrbitCenterY = height / 2, OrbitRadiusX = width * radius, OrbitRadiusY = height * radius, Speed = 0.3 + (0.05 * (i % 4)), Phase = i * Math.PI / 6, UseSpectrumOpacity = true, SpectrumIndex = i * 2, MinOpacity = 0.25, MaxOpacity = 1.0, ScaleTransform = scale });
+                }
+            }
+            else
+            {
+                // The playing title drifts gently up and down in the middle of the screen.
+                var caption = new TextBlock { Text = _mediaControlsTitle.Text, FontSize = 54, Foreground = Brushes.White, Width = width, TextAlignment = TextAlignment.Center };
+                Canvas.SetLeft(caption, 0);
+                AddScreensaverVisual(new ScreensaverVisualState { Element = caption, BaseValue = height / 2 - 40, Amplitude = 36, Speed = 0.6 });
+            }
+
+            StartScreensaverAnimation();
+            // The chrome windows float above the main window, so they are hidden while it shows.
+            UpdateMediaControlsVisibility();
+            UpdateSearchKeyboardOverlay();
+            if (_localConfig != null && _localConfig.HideCursor)
+            {
+                Mouse.OverrideCursor = Cursors.None;
+            }
+        }
+
+        private void AddScreensaverVisual(ScreensaverVisualState state)
+        {
+            _screensaverCanvas.Children.Add(state.Element);
+            _screensaverVisuals.Add(state);
+        }
+
+        /// <summary>
+        /// One collage photo at a random spot; it fades in, holds and fades out over nine seconds,
+        /// then AnimateScreensaverFrame removes it.
+        /// </summary>
+        private void SpawnScreensaverPhoto()
+        {
+            if (_screensaverPhotoPool.Count == 0)
+            {
+                return;
+            }
+
+            var scale = new ScaleTransform(1, 1);
+            var photo = new Border
+            {
+                Width = 360,
+                Height = 240,
+                Background = CreateMoviePosterBrush(_screensaverPhotoPool[_random.Next(_screensaverPhotoPool.Count)]),
+                BorderBrush = Brushes.White,
+                BorderThickness = new Thickness(4),
+                RenderTransformOrigin = new Point(0.5, 0.5),
+                RenderTransform = scale,
+                Opacity = 0
+            };
+            Canvas.SetLeft(photo, _random.NextDouble() * Math.Max(0, _screensaverCanvas.ActualWidth - photo.Width));
+            Canvas.SetTop(photo, _random.NextDouble() * Math.Max(0, _screensaverCanvas.ActualHeight - photo.Height));
+            AddScreensaverVisual(new ScreensaverVisualState { Element = photo, AnimateOpacity = true, StartUtc = DateTime.UtcNow, DurationSeconds = 9, ScaleTransform = scale });
+            StartScreensaverAnimation();
+        }
+
+        /// <summary>
+        /// Safe to call when nothing shows. Hiding counts as activity, so the idle countdown starts
+        /// again instead of bringing the screensaver straight back.
+        /// </summary>
+        private void HideScreensaverOverlay()
+        {
+            if (_screensaverOverlay == null || _screensaverOverlay.Visibility != Visibility.Visible)
+            {
+                return;
+            }
+
+            _screensaverSpawnTimer.Stop();
+            StopScreensaverAnimation();
+            _screensaverCanvas.Children.Clear();
+            _screensaverVisuals.Clear();
+            _screensaverOverlay.Visibility = Visibility.Collapsed;
+            RestartScreensaverTimer();
+            UpdateMediaControlsVisibility();
+            UpdateSearchKeyboardOverlay();
+        }
+
         private void AnimateScreensaverFrame()
         {
             var seconds = Environment.TickCount / 1000.0;
@@ -226,6 +369,444 @@ namespace MediaCenter.Wpf
                     RefreshScanStatusBubble();
                 }
             }
+        }
+
+        /// <summary>
+        /// The only place that shows the media controls bar: it shows while something plays or
+        /// the bar is pinned in the settings, except under minimal video chrome or the
+        /// screensaver. It never calls ApplyPlaybackChromeState, which calls it.
+        /// </summary>
+        private void UpdateMediaControlsVisibility()
+        {
+            if (_mediaControlsBar == null || !IsLoaded)
+            {
+                return;
+            }
+
+            var show = (_playbackChromeVisible || HasActivePlayback() || (_localConfig != null && _localConfig.MediaControlsVisible))
+                && !(IsVideoPlaybackActive() && _videoPlaybackChromeHidden)
+                && (_screensaverOverlay == null || _screensaverOverlay.Visibility != Visibility.Visible);
+            if (show)
+            {
+                EnsureChromeWindows();
+                _mediaControlsBar.Visibility = Visibility.Visible;
+                UpdateChromeWindowPositions();
+                if (!_mediaControlsWindow.IsVisible)
+                {
+                    _mediaControlsWindow.Show();
+                }
+                return;
+            }
+
+            _mediaControlsBar.Visibility = Visibility.Collapsed;
+            if (_mediaControlsWindow != null)
+            {
+                _mediaControlsWindow.Hide();
+            }
+            HideEqDrawer(false);
+            HideQueueDrawer(false);
+            _mediaControlsFocused = false;
+            _mediaControlFocusedIndex = -1;
+            UpdateMediaControlFocusVisuals();
+        }
+
+        private bool IsVideoPlaybackActive()
+        {
+            return string.Equals(_activePlaybackSection, "video", StringComparison.OrdinalIgnoreCase) && _moviePlayer != null && _moviePlayer.Source != null;
+        }
+
+        /// <summary>
+        /// True while an engine is loaded, playing or paused; a queue that is not playing does not
+        /// count.
+        /// </summary>
+        private bool HasActivePlayback()
+        {
+            return (_audioOutput != null && _audioReader != null) || (_moviePlayer != null && _moviePlayer.Source != null);
+        }
+
+        /// <summary>
+        /// Minimal video chrome: the bar, drawers and header chrome go away until the user moves
+        /// the mouse or presses a key.
+        /// </summary>
+        private void HideVideoPlaybackChrome()
+        {
+            if (!IsVideoPlaybackActive() || !_playbackChromeVisible)
+            {
+                return;
+            }
+
+            _playbackChromeVisible = false;
+            _videoPlaybackChromeHidden = true;
+            HideEqDrawer(false);
+            HideQueueDrawer(false);
+            _mediaControlsFocused = false;
+            ApplyPlaybackChromeState();
+        }
+
+        /// <summary>
+        /// Called on every mouse move during video, so it does nothing while the chrome shows.
+        /// </summary>
+        private void RevealPlaybackChrome()
+        {
+            if (!IsVideoPlaybackActive() || (_playbackChromeVisible && !_videoPlaybackChromeHidden))
+            {
+                return;
+            }
+
+            _playbackChromeVisible = true;
+            _videoPlaybackChromeHidden = false;
+            ApplyPlaybackChromeState();
+        }
+
+        private bool HasVisibleMediaControls()
+        {
+            return _mediaControlsBar != null && _mediaControlsBar.Visibility == Visibility.Visible && _mediaControlButtons.Count > 0;
+        }
+
+        /// <summary>
+        /// Focus on the bar is logical only: its window never takes keyboard focus from the main
+        /// window.
+        /// </summary>
+        private void FocusMediaControls(int index)
+        {
+            if (!HasVisibleMediaControls())
+            {
+                return;
+            }
+
+            _mediaControlsFocused = true;
+            _mediaControlFocusedIndex = Math.Max(0, Math.Min(_mediaControlButtons.Count - 1, index));
+            _screenLogoFocused = false;
+            SetScreenLogoGlow(false);
+            _backButtonFocused = false;
+            SetBackButtonHighlight(false);
+            UpdateMediaControlFocusVisuals();
+            PlaySoundFile(_moveSoundPath, "move", 420);
+        }
+
+        /// <summary>
+        /// Left and Right move along the bar, Enter or Space press the focused button, and Up,
+        /// Escape or Back leave the bar. Returns true when the key was consumed.
+        /// </summary>
+        private bool HandleMediaControlsKey(KeyEventArgs e)
+        {
+            if (!_mediaControlsFocused)
+            {
+                return false;
+            }
+
+            if (!HasVisibleMediaControls())
+            {
+                _mediaControlsFocused = false;
+                _mediaControlFocusedIndex = -1;
+                return false;
+            }
+
+            if (e.Key == Key.Left || e.Key == Key.Right)
+            {
+                var next = Math.Max(0, Math.Min(_mediaControlButtons.Count - 1, _mediaControlFocusedIndex + (e.Key == Key.Left ? -1 : 1)));
+                if (next != _mediaControlFocusedIndex)
+                {
+                    _mediaControlFocusedIndex = next;
+                    UpdateMediaControlFocusVisuals();
+                    PlaySoundFile(_moveSoundPath, "move", 420);
+                }
+                return true;
+            }
+
+            if (e.Key == Key.Return || e.Key == Key.Space)
+            {
+                if (_mediaControlFocusedIndex >= 0 && _mediaControlFocusedIndex < _mediaControlButtons.Count)
+                {
+                    var button = _mediaControlButtons[_mediaControlFocusedIndex];
+                    PlaySoundFile(_selectSoundPath, "select", 560);
+                    // A synthetic left-button-up runs the same handler as a mouse click.
+                    button.RaiseEvent(new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left)
+                    {
+                        RoutedEvent = UIElement.MouseLeftButtonUpEvent,
+                        Source = button
+                    });
+                }
+                return true;
+            }
+
+            if (e.Key == Key.Up || e.Key == Key.Escape || IsBackNavigationKey(e.Key))
+            {
+                _mediaControlsFocused = false;
+                _mediaControlFocusedIndex = -1;
+                UpdateMediaControlFocusVisuals();
+                return true;
+            }
+
+            // There is nothing below the bar.
+            return e.Key == Key.Down;
+        }
+
+        private void UpdateMediaControlFocusVisuals()
+        {
+            for (var i = 0; i < _mediaControlButtons.Count; i++)
+            {
+                var focused = _mediaControlsFocused && i == _mediaControlFocusedIndex;
+                _mediaControlButtons[i].BorderBrush = new SolidColorBrush(Color.FromArgb((byte)(focused ? 170 : 60), 255, 255, 255));
+                var glow = _mediaControlButtons[i].Effect as DropShadowEffect;
+                if (glow != null)
+                {
+                    glow.BlurRadius = focused ? 22 : 0;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The bar: now playing, eight buttons (previous, play/pause, stop, next, volume down and
+        /// up, equalizer, queue), the progress track with its times and the volume track. It is
+        /// hosted by its own window, so it is returned without a parent.
+        /// </summary>
+        private Border BuildMediaControlsBar()
+        {
+            var layout = new Grid();
+            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.4, GridUnitType.Star) });
+            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+            _mediaControlsTitle = new TextBlock { Text = "Nothing Playing", FontSize = 20, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis };
+            _mediaControlsSubtitle = new TextBlock { Text = "Select media to begin playback", FontSize = 14, Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)), TextTrimming = TextTrimming.CharacterEllipsis };
+            layout.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 16, 0), Children = { _mediaControlsTitle, _mediaControlsSubtitle } });
+
+            var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+            _mediaPrevButton = AddMediaControlButton(buttons, "\uE892", false, () => AdvancePlaylist(-1));
+            _mediaPlayPauseButton = AddMediaControlButton(buttons, "\uE768", true, TogglePlayPause);
+            _mediaStopButton = AddMediaControlButton(buttons, "\uE71A", false, () => StopActiveMedia(true));
+            _mediaNextButton = AddMediaControlButton(buttons, "\uE893", false, () => AdvancePlaylist(1));
+            _mediaVolDownButton = AddMediaControlButton(buttons, "\uE993", false, () => AdjustVolume(-0.08));
+            _mediaVolUpButton = AddMediaControlButton(buttons, "\uE995", false, () => AdjustVolume(0.08));
+            _mediaControlsEqButton = AddMediaControlButton(buttons, "\uE9E9", false, ToggleEqDrawer);
+            _mediaQueueButton = AddMediaControlButton(buttons, "\uE8FD", false, ToggleQueueDrawer);
+            Grid.SetColumn(buttons, 1);
+            layout.Children.Add(buttons);
+
+            // UpdateMediaProgress sizes the fill from its parent Grid's width.
+            _mediaProgressFill = new Border { Width = 0, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(3), Background = Brushes.White };
+            _mediaCurrentTimeText = new TextBlock { Text = "0:00", FontSize = 13, Foreground = Brushes.White };
+            _mediaTotalTimeText = new TextBlock { Text = "0:00", FontSize = 13, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Right };
+            var progress = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(22, 0, 22, 0) };
+            progress.Children.Add(new Grid { Height = 6, Background = new SolidColorBrush(Color.FromArgb(50, 255, 255, 255)), Children = { _mediaProgressFill } });
+            progress.Children.Add(new Grid { Margin = new Thickness(0, 6, 0, 0), Children = { _mediaCurrentTimeText, _mediaTotalTimeText } });
+            Grid.SetColumn(progress, 2);
+            layout.Children.Add(progress);
+
+            // A 92 px track, as UpdateVolumeVisual expects.
+            _mediaVolumeFill = new Border { Height = 6, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(3), Background = Brushes.White };
+            _mediaVolumeThumb = new Border { Width = 12, Height = 12, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(6), Background = Brushes.White };
+            var volume = new Grid { Width = 92, Height = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+            volume.Children.Add(new Border { Height = 6, CornerRadius = new CornerRadius(3), Background = new SolidColorBrush(Color.FromArgb(50, 255, 255, 255)) });
+            volume.Children.Add(_mediaVolumeFill);
+            volume.Children.Add(_mediaVolumeThumb);
+            Grid.SetColumn(volume, 3);
+            layout.Children.Add(volume);
+
+            var bar = new Border
+            {
+                Height = 84,
+                CornerRadius = new CornerRadius(22),
+                Background = new SolidColorBrush(Color.FromArgb(210, 12, 16, 24)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(18, 8, 18, 8),
+                Child = layout
+            };
+            UpdateVolumeVisual();
+            UpdateMediaControlGlyph();
+            return bar;
+        }
+
+        /// <summary>
+        /// A bar button whose click (or Enter on the focused button) runs the action.
+        /// </summary>
+        private Border AddMediaControlButton(Panel parent, string glyph, bool primary, Action action)
+        {
+            var button = BuildMediaControlButton(glyph, primary ? 56 : 46, primary);
+            button.Margin = new Thickness(5, 0, 5, 0);
+            button.MouseLeftButtonUp += (s, e) =>
+            {
+                action();
+                e.Handled = true;
+            };
+            parent.Children.Add(button);
+            _mediaControlButtons.Add(button);
+            return button;
+        }
+
+        /// <summary>
+        /// A round glyph button. Its child is a Grid whose last child is a Viewbox holding the
+        /// glyph TextBlock, the layout UpdateMediaControlGlyph looks for.
+        /// </summary>
+        private Border BuildMediaControlButton(string glyph, double size, bool primary)
+        {
+            var content = new Grid();
+            content.Children.Add(new Viewbox
+            {
+                Margin = new Thickness(size * 0.28),
+                Child = new TextBlock { Text = glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = Brushes.White }
+            });
+            return new Border
+            {
+                Width = size,
+                Height = size,
+                CornerRadius = new CornerRadius(size / 2),
+                Background = primary
+                    ? (Brush)new LinearGradientBrush(Color.FromRgb(126, 93, 255), Color.FromRgb(63, 176, 255), 0)
+                    : new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Cursor = Cursors.Hand,
+                Effect = new DropShadowEffect { BlurRadius = 0, ShadowDepth = 0, Color = Colors.White, Opacity = 1 },
+                Child = content
+            };
+        }
+
+        /// <summary>
+        /// Ten bands with knob and value, then RESET and CLOSE. Key focus runs 0-9 over the bands
+        /// and 10-11 over the two buttons, the indexes HandleKeyDown uses.
+        /// </summary>
+        private Border BuildEqDrawer()
+        {
+            string[] labels = { "31", "62", "125", "250", "500", "1K", "2K", "4K", "8K", "16K" };
+            var bands = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+            for (var i = 0; i < labels.Length; i++)
+            {
+                var index = i;
+                var offset = new TranslateTransform();
+                var knob = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Background = Brushes.White, RenderTransform = offset, Effect = new DropShadowEffect { BlurRadius = 0, ShadowDepth = 0, Color = Colors.White } };
+                var valueText = new TextBlock { FontSize = 15, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center };
+                var track = new Grid { Height = EqTrackHeight + 30, Margin = new Thickness(0, 10, 0, 10) };
+                track.Children.Add(new Border { Width = 4, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255)) });
+                track.Children.Add(knob);
+                var column = new StackPanel { Width = 80, Background = Brushes.Transparent, Children = { valueText, track, new TextBlock { Text = labels[i], FontSize = 15, Foreground = new SolidColorBrush(Color.FromArgb(190, 220, 232, 242)), HorizontalAlignment = HorizontalAlignment.Center } } };
+                column.MouseEnter += delegate
+                {
+                    _eqFocusedIndex = index;
+                    UpdateEqVisuals();
+                };
+                _eqBandKnobs.Add(knob);
+                _eqBandKnobOffsets.Add(offset);
+                _eqBandValueTexts.Add(valueText);
+                bands.Children.Add(column);
+            }
+
+            var reset = BuildMovieActionButton("RESET", false);
+            reset.MouseLeftButtonUp += (s, e) =>
+            {
+                ResetEqBands();
+                e.Handled = true;
+            };
+            var close = BuildMovieActionButton("CLOSE", false);
+            close.Margin = new Thickness(16, 0, 0, 0);
+            close.MouseLeftButtonUp += (s, e) =>
+            {
+                HideEqDrawer(true);
+                e.Handled = true;
+            };
+            _eqActionButtons.Add(reset);
+            _eqActionButtons.Add(close);
+
+            var content = new StackPanel();
+            content.Children.Add(new TextBlock { Text = "EQUALIZER", FontSize = 26, Foreground = Brushes.White });
+            content.Children.Add(new TextBlock { Text = "LEFT/RIGHT TO CHOOSE A BAND • UP/DOWN TO ADJUST • ENTER ON RESET OR CLOSE", FontSize = 14, Foreground = new SolidColorBrush(Color.FromArgb(160, 220, 232, 242)), Margin = new Thickness(0, 4, 0, 8) });
+            content.Children.Add(bands);
+            content.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Children = { reset, close } });
+            UpdateEqVisuals();
+            return new Border
+            {
+                Height = 430,
+                CornerRadius = new CornerRadius(26),
+                Background = new SolidColorBrush(Color.FromArgb(222, 12, 16, 24)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(28, 18, 28, 18),
+                // ShowEqDrawer and HideEqDrawer slide this offset between 18 and 0.
+                RenderTransform = new TranslateTransform(0, 18),
+                Child = content
+            };
+        }
+
+        /// <summary>
+        /// The knob travel for the ±12 dB range: 10 px a decibel, 0 dB at the track centre.
+        /// </summary>
+        private const double EqTrackHeight = 240;
+
+        private void UpdateEqVisuals()
+        {
+            for (var i = 0; i < Math.Min(_eqBandValues.Length, _eqBandKnobs.Count); i++)
+            {
+                var value = _eqBandValues[i];
+                _eqBandKnobOffsets[i].Y = -value * EqTrackHeight / 24;
+                _eqBandValueTexts[i].Text = (value > 0 ? "+" : "") + value.ToString("0") + " dB";
+                ((DropShadowEffect)_eqBandKnobs[i].Effect).BlurRadius = i == _eqFocusedIndex ? 22 : 0;
+            }
+
+            for (var j = 0; j < _eqActionButtons.Count; j++)
+            {
+                var focused = _eqFocusedIndex == _eqBandValues.Length + j;
+                _eqActionButtons[j].BorderBrush = new SolidColorBrush(Color.FromArgb((byte)(focused ? 150 : 42), 255, 255, 255));
+                _eqActionButtons[j].Effect = new DropShadowEffect { BlurRadius = focused ? 24 : 0, Color = Colors.White, ShadowDepth = 0, Opacity = 1 };
+            }
+        }
+
+        /// <summary>
+        /// One decibel a step within ±12 dB. The array is changed in place, because the playing
+        /// equalizer reads it live. On RESET or CLOSE the key does nothing.
+        /// </summary>
+        private void AdjustEqBand(int direction)
+        {
+            if (_eqFocusedIndex < 0 || _eqFocusedIndex >= _eqBandValues.Length)
+            {
+                return;
+            }
+
+            _eqBandValues[_eqFocusedIndex] = Math.Max(-12, Math.Min(12, _eqBandValues[_eqFocusedIndex] + direction));
+            UpdateEqVisuals();
+            PlaySoundFile(_moveSoundPath, "move", 420);
+        }
+
+        private void ResetEqBands()
+        {
+            Array.Clear(_eqBandValues, 0, _eqBandValues.Length);
+            UpdateEqVisuals();
+            PlaySoundFile(_selectSoundPath, "select", 560);
+            _statusText.Text = "Equalizer reset.";
+        }
+
+        /// <summary>
+        /// The queue panel: a header, the key hint and a scrolling list that
+        /// RebuildQueueDrawerItems fills.
+        /// </summary>
+        private Border BuildQueueDrawer()
+        {
+            _queueDrawerItemsHost = new StackPanel();
+            _queueDrawerScrollViewer = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Hidden, Content = _queueDrawerItemsHost };
+            var layout = new Grid();
+            layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            layout.Children.Add(new TextBlock { Text = "QUEUE", FontSize = 30, Foreground = Brushes.White });
+            var hint = new TextBlock { Text = "UP/DOWN TO MOVE • ENTER TO PLAY • DELETE TO REMOVE • LEFT TO CLOSE", FontSize = 13, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromArgb(160, 220, 232, 242)), Margin = new Thickness(0, 4, 0, 16) };
+            Grid.SetRow(hint, 1);
+            layout.Children.Add(hint);
+            Grid.SetRow(_queueDrawerScrollViewer, 2);
+            layout.Children.Add(_queueDrawerScrollViewer);
+            RebuildQueueDrawerItems();
+            return new Border
+            {
+                CornerRadius = new CornerRadius(26),
+                Background = new SolidColorBrush(Color.FromArgb(222, 12, 16, 24)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(40, 255, 255, 255)),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(22),
+                // ShowQueueDrawer and HideQueueDrawer slide this offset between 24 and 0.
+                RenderTransform = new TranslateTransform(24, 0),
+                Child = layout
+            };
         }
 
         private void ToggleEqDrawer()
@@ -489,27 +1070,16 @@ namespace MediaCenter.Wpf
             Grid.SetColumn(textPanel, 1);
             grid.Children.Add(textPanel);
 
+            // Closure class ae holds both click handlers. The remove click is marked handled, so it
+            // does not also reach the row and play the entry that moved into this index.
+            var handlers = new ae { gm = this, item = item, index = index };
             var removeButton = BuildMediaControlButton("\uE711", 38, false);
-            removeButton.MouseLeftButtonUp += (s, e) => RemoveQueueItem(index);
+            removeButton.MouseLeftButtonUp += handlers.gn;
             Grid.SetColumn(removeButton, 2);
             grid.Children.Add(removeButton);
 
             row.Child = grid;
-            row.MouseLeftButtonUp += (s, e) =>
-            {
-                // A click makes the row both active and the playback target. Video and other
-                // sections go to different players.
-                _activePlaylistIndex = index;
-                UpdateQueueDrawerVisuals();
-                if (string.Equals(_activePlaybackSection, "video", StringComparison.OrdinalIgnoreCase))
-                {
-                    PlayVideoItem(item, true, _activePlaylistItems, index);
-                }
-                else
-                {
-                    PlayAudioItem(item, _activePlaybackSection, _activePlaylistItems, index);
-                }
-            };
+            row.MouseLeftButtonUp += handlers.go;
 
             _queueDrawerRows.Add(row);
             return row;
@@ -895,6 +1465,40 @@ namespace MediaCenter.Wpf
             if (_searchKeyboardWindow != null)
             {
                 _searchKeyboardWindow.Hide();
+            }
+        }
+
+        /// <summary>
+        /// Floats the search keyboard in its own window exactly over its placeholder, but only on
+        /// a shown search screen with the window up and no screensaver.
+        /// </summary>
+        private void UpdateSearchKeyboardOverlay()
+        {
+            if (!_inScreen || !string.Equals(_currentScreen, "SEARCH", StringComparison.OrdinalIgnoreCase)
+                || _searchKeyboardAnchor == null || _searchKeyboardBorder == null
+                || PresentationSource.FromVisual(_searchKeyboardAnchor) == null || !_searchKeyboardAnchor.IsVisible
+                || WindowState == WindowState.Minimized
+                || (_screensaverOverlay != null && _screensaverOverlay.Visibility == Visibility.Visible))
+            {
+                HideSearchKeyboardOverlay();
+                return;
+            }
+
+            EnsureSearchKeyboardWindow();
+            // Each search render builds a new keyboard, while the window keeps the first one.
+            if (_searchKeyboardWindow.Content != _searchKeyboardBorder)
+            {
+                _searchKeyboardWindow.Content = _searchKeyboardBorder;
+            }
+
+            var topLeft = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(_searchKeyboardAnchor.PointToScreen(new Point(0, 0)));
+            _searchKeyboardWindow.Left = topLeft.X;
+            _searchKeyboardWindow.Top = topLeft.Y;
+            _searchKeyboardWindow.Width = _searchKeyboardAnchor.ActualWidth;
+            _searchKeyboardWindow.Height = _searchKeyboardAnchor.ActualHeight;
+            if (!_searchKeyboardWindow.IsVisible)
+            {
+                _searchKeyboardWindow.Show();
             }
         }
     }
