@@ -499,12 +499,12 @@ namespace MediaCenter.Wpf
 
 		/// <summary>
 		/// Each alias is its own MCI device, so one sound can restart while another still plays.
-		/// The device is closed once the clip has had durationMs to finish. Navigation sounds
-		/// follow the setting; the startup sound always plays.
+		/// The device is closed once the clip has had durationMs to finish. Nothing plays while
+		/// navigation sounds are off.
 		/// </summary>
 		private void PlaySoundFile(string path, string alias, int durationMs)
 		{
-			if (string.IsNullOrEmpty(path) || !File.Exists(path) || (!_navigationSoundsEnabled && alias != "startup"))
+			if (string.IsNullOrEmpty(path) || !File.Exists(path) || !_navigationSoundsEnabled)
 			{
 				return;
 			}
