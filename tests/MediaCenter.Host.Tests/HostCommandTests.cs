@@ -148,6 +148,22 @@ public class HostCommandTests
     }
 
     [Fact]
+    public void Commands_IgnoreCase_RejectUnknownSections_AndARescanDropsRemovedFiles()
+    {
+        using var root = new HostRoot().WithLibrary();
+        root.Run("SCAN", "Movies");
+        Assert.Equal(3, root.Run("List", "MOVIES").Json.GetProperty("total").GetInt32());
+
+        HostRun unknown = root.Run("list", "nosuch");
+        Assert.Equal(1, unknown.ExitCode);
+        Assert.Contains("Unknown section: nosuch", unknown.StdErr);
+
+        File.Delete(Path.Combine(root.Media, "movies", "zebra.mp4"));
+        root.Run("scan", "movies");
+        Assert.Equal(new[] { "Blue Velvet", "Heat (1995)" }, root.Run("list", "movies").Titles());
+    }
+
+    [Fact]
     public void MissingRoots_AreSkipped_AndAHostWithNoProjectRootFails()
     {
         using var root = new HostRoot().WithLibrary();

@@ -81,6 +81,11 @@ public sealed class MovieMetadataTests : IDisposable
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT last_error FROM media_metadata WHERE entity_key LIKE '%Nothing Like It.mkv'";
         Assert.Equal("OMDb lookup returned no match.", command.ExecuteScalar());
+
+        // A rescan drops the metadata of a file that is gone.
+        File.Delete(Path.Combine(root.Media, "movies", "Nothing Like It.mkv"));
+        root.Run(_environment, "scan", "movies");
+        Assert.Null(command.ExecuteScalar());
     }
 
     [Fact]
