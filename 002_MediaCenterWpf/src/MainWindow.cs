@@ -101,6 +101,11 @@ namespace MediaCenter.Wpf
 		private string _backSoundPath;
 		private string _startupSoundPath;
 		/// <summary>
+		/// One close timer per sound alias, restarted by each play, so a sound played again before
+		/// its last play has ended is not closed early by the older play's timer.
+		/// </summary>
+		private readonly Dictionary<string, DispatcherTimer> _soundCloseTimers = new Dictionary<string, DispatcherTimer>();
+		/// <summary>
 		/// The rotation starts at 3, which matches _selectedIndex 3, so the menu opens on MOVIES
 		/// with no spin on startup.
 		/// </summary>
@@ -514,12 +519,19 @@ namespace MediaCenter.Wpf
 				mciSendString("close " + alias, null, 0, IntPtr.Zero);
 				mciSendString("open \"" + path + "\" type waveaudio alias " + alias, null, 0, IntPtr.Zero);
 				mciSendString("play " + alias, null, 0, IntPtr.Zero);
-				DispatcherTimer closeTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(durationMs) };
-				closeTimer.Tick += delegate
+				DispatcherTimer closeTimer;
+				if (!_soundCloseTimers.TryGetValue(alias, out closeTimer))
 				{
-					closeTimer.Stop();
-					mciSendString("close " + alias, null, 0, IntPtr.Zero);
-				};
+					closeTimer = new DispatcherTimer();
+					closeTimer.Tick += delegate
+					{
+						closeTimer.Stop();
+						mciSendString("close " + alias, null, 0, IntPtr.Zero);
+					};
+					_soundCloseTimers[alias] = closeTimer;
+				}
+				closeTimer.Stop();
+				closeTimer.Interval = TimeSpan.FromMilliseconds(durationMs);
 				closeTimer.Start();
 			}
 			catch (Exception ex)
