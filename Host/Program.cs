@@ -316,7 +316,7 @@ namespace MediaCenter.Host
                         item.ItemType = "item";
                         string parentKey;
                         string headerTitle;
-                        ResolveSearchParent(connection, section, item.Path, out parentKey, out headerTitle);
+                        ResolveSearchParent(connection, section, item.Path, GetRoot(config, section), out parentKey, out headerTitle);
                         response.Results.Add(new SearchResult
                         {
                             Section = section,
@@ -330,7 +330,7 @@ namespace MediaCenter.Host
             }
         }
 
-        private static void ResolveSearchParent(SqliteConnection connection, string section, string itemPath, out string parentKey, out string headerTitle)
+        private static void ResolveSearchParent(SqliteConnection connection, string section, string itemPath, string root, out string parentKey, out string headerTitle)
         {
             parentKey = "";
             headerTitle = section.ToUpperInvariant();
@@ -343,10 +343,9 @@ namespace MediaCenter.Host
 
             using (SqliteCommand command = connection.CreateCommand())
             {
-                // Keys are tried longest first so the deepest collection whose key prefixes the
-                // item path wins over a shorter, broader one. The prefix test is case-insensitive
-                // and does not require a separator, so a key that is a textual prefix of a sibling
-                // folder name also matches.
+                // Each key is tested with the rule that `browse <section> items <parent>` uses, so
+                // an item gets the album, season or book whose page lists it; artist, show and
+                // author keys never match an item.
                 command.CommandText = "SELECT collection_key, title FROM media_collections WHERE section = @section ORDER BY LENGTH(collection_key) DESC";
                 command.Parameters.AddWithValue("@section", section);
                 using (SqliteDataReader reader = command.ExecuteReader())
@@ -354,9 +353,9 @@ namespace MediaCenter.Host
                     while (reader.Read())
                     {
                         string collectionKey = reader.IsDBNull(0) ? "" : reader.GetString(0);
-                        // Empty keys are skipped because every path starts with "", which would
-                        // make them match every item.
-                        if (collectionKey.Length > 0 && itemPath.StartsWith(collectionKey, StringComparison.OrdinalIgnoreCase))
+                        // Empty keys are skipped because MatchesBrowseParent treats an empty parent
+                        // as no filter, which would make them match every item.
+                        if (collectionKey.Length > 0 && MatchesBrowseParent(section, itemPath, root, collectionKey))
                         {
                             parentKey = collectionKey;
                             headerTitle = reader.IsDBNull(1) ? section.ToUpperInvariant() : reader.GetString(1);

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using Xunit;
 
 namespace MediaCenter.Host.Tests;
@@ -109,6 +110,12 @@ public class HostCommandTests
             .Select(r => r.GetProperty("section").GetString() + ":" + r.GetProperty("item").GetProperty("item_type").GetString() + ":" + r.GetProperty("item").GetProperty("title").GetString())
             .ToArray();
         Assert.Equal(new[] { "movies:item:Blue Velvet", "music:collection:Blue Album", "music:collection:Blue Band", "music:collection:Singles", "music:item:01 Blue Song" }, results);
+
+        JsonElement song = run.Json.GetProperty("results")[4];
+        string album = song.GetProperty("parent_key").GetString();
+        Assert.Equal("Blue Band\u001FBlue Album", album);
+        Assert.Equal("Blue Album", song.GetProperty("header_title").GetString());
+        Assert.Equal(new[] { "01 Blue Song" }, root.Run("browse", "music", "items", Uri.EscapeDataString(album)).Titles());
 
         Assert.Equal(2, root.Run("search", "blue", "2").Json.GetProperty("total").GetInt32());
         Assert.Equal(5, root.Run("search", "blue", "0").Json.GetProperty("total").GetInt32());
