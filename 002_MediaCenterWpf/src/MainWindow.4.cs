@@ -319,7 +319,9 @@ namespace MediaCenter.Wpf {
             }
 
             // Stopping first tears down any audio engine and clears the active playlist before the
-            // video's own playlist is built.
+            // video's own playlist is built. Callers may pass that playlist as the override, so it
+            // is copied before the stop.
+            playlistOverride = playlistOverride == null ? null : new List<MovieLibraryItem>(playlistOverride);
             StopActiveMedia(false);
 
             try {
@@ -399,6 +401,8 @@ namespace MediaCenter.Wpf {
                 return;
             }
 
+            // StopActiveMedia clears the active playlist, which callers may pass as the override.
+            playlistOverride = playlistOverride == null ? null : new List<MovieLibraryItem>(playlistOverride);
             StopActiveMedia(false);
 
             try {

@@ -731,9 +731,12 @@ namespace MediaCenter.Wpf
         }
 
         /// <summary>
-        /// The knob travel for the ±12 dB range: 10 px a decibel, 0 dB at the track centre.
+        /// The knob travel for the ±12 dB range: 7 px a decibel, 0 dB at the track centre. It is
+        /// short enough that the bands, RESET and CLOSE fit in the 430 px drawer: inside its
+        /// 18 + 18 padding and 1 px border, title 35 + hint 31 + value 20 + track 198 + margin 20
+        /// + label 20 + buttons 56 = 380 of 392 px.
         /// </summary>
-        private const double EqTrackHeight = 240;
+        private const double EqTrackHeight = 168;
 
         private void UpdateEqVisuals()
         {
@@ -1414,16 +1417,18 @@ namespace MediaCenter.Wpf
                 return;
             }
 
-            // An 18 px margin is kept on every side of the main window.
+            // An 18 px margin is kept on every side of the main window. The window is maximized,
+            // so Left and Top hold its restore position; its on-screen origin, in DIPs, is used.
+            var origin = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(PointToScreen(new Point(0, 0)));
             var contentWidth = Math.Max(0, ActualWidth - 36);
-            var left = Left + 18;
+            var left = origin.X + 18;
 
             if (_mediaControlsWindow != null)
             {
                 _mediaControlsWindow.Left = left;
                 // The controls bar is 84 high and sits on the bottom margin. In a 1920x1080 window
-                // its top is Top+978.
-                _mediaControlsWindow.Top = Top + Math.Max(0, ActualHeight - 18 - 84);
+                // its top is origin.Y+978.
+                _mediaControlsWindow.Top = origin.Y + Math.Max(0, ActualHeight - 18 - 84);
                 _mediaControlsWindow.Width = contentWidth;
                 _mediaControlsWindow.Height = 84;
             }
@@ -1432,8 +1437,8 @@ namespace MediaCenter.Wpf
             {
                 _eqDrawerWindow.Left = left;
                 // The EQ drawer sits above the controls bar, with 42 px of space. At 1080 high its
-                // top is Top+524.
-                _eqDrawerWindow.Top = Top + Math.Max(0, ActualHeight - 84 - 42 - 430);
+                // top is origin.Y+524.
+                _eqDrawerWindow.Top = origin.Y + Math.Max(0, ActualHeight - 84 - 42 - 430);
                 _eqDrawerWindow.Width = contentWidth;
                 _eqDrawerWindow.Height = 430;
             }
@@ -1444,8 +1449,8 @@ namespace MediaCenter.Wpf
                 // the margins.
                 _queueDrawerWindow.Width = 446;
                 _queueDrawerWindow.Height = Math.Max(0, ActualHeight - 36);
-                _queueDrawerWindow.Left = Left + Math.Max(0, ActualWidth - 18 - _queueDrawerWindow.Width);
-                _queueDrawerWindow.Top = Top + 18;
+                _queueDrawerWindow.Left = origin.X + Math.Max(0, ActualWidth - 18 - _queueDrawerWindow.Width);
+                _queueDrawerWindow.Top = origin.Y + 18;
             }
             UpdateSearchKeyboardOverlay();
         }
