@@ -825,6 +825,11 @@ namespace MediaCenter.Wpf
             {
                 _librarySelectedIndex = index;
                 _libraryJumpBarFocused = false;
+                // As on the movie grid, the hovered tile takes focus off the logo and back button.
+                _screenLogoFocused = false;
+                _backButtonFocused = false;
+                SetScreenLogoGlow(false);
+                SetBackButtonHighlight(false);
                 UpdateLibrarySelectionVisuals();
             };
             border.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs e)

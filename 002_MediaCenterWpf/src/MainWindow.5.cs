@@ -652,18 +652,10 @@ namespace MediaCenter.Wpf
                     Child = content
                 };
 
-                border.MouseEnter += delegate
-                {
-                    _settingsSelectedIndex = rowIndex;
-                    UpdateSettingsScreenVisuals();
-                    PlaySoundFile(_moveSoundPath, "move", 420);
-                };
-                border.MouseLeftButtonUp += delegate
-                {
-                    _settingsSelectedIndex = rowIndex;
-                    BeginActivateSettingsItem();
-                    UpdateSettingsScreenVisuals();
-                };
+                // Hover and click first take focus off the screensaver options (closure y).
+                y rowHandlers = new y { fl = this, rowIndex = rowIndex };
+                border.MouseEnter += rowHandlers.fm;
+                border.MouseLeftButtonUp += rowHandlers.fn;
 
                 _settingsRowBorders.Add(border);
                 _settingsValueTexts.Add(valueText);

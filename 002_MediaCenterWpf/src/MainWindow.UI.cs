@@ -680,9 +680,10 @@ namespace MediaCenter.Wpf
 
                 if (e.Key == Key.Left)
                 {
-                    // Left on the first option hands focus back to the settings list. On any other
-                    // option it lowers that option's value.
-                    if (_settingsScreensaverOptionIndex == 0)
+                    // Left on the first option turns Music Screensaver off, or, once it is off,
+                    // hands focus back to the settings list. On any other option it lowers that
+                    // option's value.
+                    if (_settingsScreensaverOptionIndex == 0 && !_localConfig.MusicScreensaver)
                     {
                         _settingsScreensaverOptionsFocused = false;
                         UpdateSettingsScreenVisuals();
