@@ -646,7 +646,13 @@ namespace MediaCenter.Wpf
                     Children =
                     {
                         _photoViewerCaption,
-                        new TextBlock { Text = "← → TO BROWSE • BACKSPACE TO RETURN", FontSize = 15, Foreground = new SolidColorBrush(Color.FromArgb(142, 191, 202, 214)), Margin = new Thickness(0, 6, 0, 0) }
+                        new TextBlock
+                        {
+                            Text = "← → TO BROWSE • BACKSPACE TO RETURN",
+                            FontSize = 15,
+                            Foreground = new SolidColorBrush(Color.FromArgb(142, 191, 202, 214)),
+                            Margin = new Thickness(0, 6, 0, 0)
+                        }
                     }
                 }
             };
@@ -857,11 +863,30 @@ namespace MediaCenter.Wpf
             content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(140) });
             content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             content.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            content.Children.Add(new TextBlock { Text = kind + " " + (index + 1).ToString("00"), FontSize = 18, Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)), VerticalAlignment = System.Windows.VerticalAlignment.Center });
-            TextBlock title = new TextBlock { Text = GetMovieDisplayTitle(item), FontSize = 21, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            content.Children.Add(new TextBlock
+            {
+                Text = kind + " " + (index + 1).ToString("00"),
+                FontSize = 18,
+                Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)),
+                VerticalAlignment = System.Windows.VerticalAlignment.Center
+            });
+            TextBlock title = new TextBlock
+            {
+                Text = GetMovieDisplayTitle(item),
+                FontSize = 21,
+                Foreground = Brushes.White,
+                TextTrimming = TextTrimming.CharacterEllipsis,
+                VerticalAlignment = System.Windows.VerticalAlignment.Center
+            };
             Grid.SetColumn(title, 1);
             content.Children.Add(title);
-            TextBlock detail = new TextBlock { Text = string.IsNullOrWhiteSpace(item.Subtitle) ? item.Year : item.Subtitle, FontSize = 17, Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            TextBlock detail = new TextBlock
+            {
+                Text = string.IsNullOrWhiteSpace(item.Subtitle) ? item.Year : item.Subtitle,
+                FontSize = 17,
+                Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)),
+                VerticalAlignment = System.Windows.VerticalAlignment.Center
+            };
             Grid.SetColumn(detail, 2);
             content.Children.Add(detail);
 

@@ -50,6 +50,13 @@ namespace MediaCenter.Wpf
 		private const int AppCommandMediaPreviousTrack = 12;
 		private const int AppCommandMediaStop = 13;
 		private const int AppCommandMediaPlayPause = 14;
+		/// <summary>
+		/// The EQ knob travel for the ±12 dB range: 7 px a decibel, 0 dB at the track centre. It is
+		/// short enough that the bands, RESET and CLOSE fit in the 430 px drawer: inside its
+		/// 18 + 18 padding and 1 px border, title 35 + hint 31 + value 20 + track 198 + margin 20
+		/// + label 20 + buttons 56 = 380 of 392 px.
+		/// </summary>
+		private const double EqTrackHeight = 168;
 
 		private readonly string[] _menuItems = new[] { "WEATHER", "SETTINGS", "MUSIC", "MOVIES", "TV", "AUDIOBOOKS", "PHOTOS", "SEARCH" };
 		/// <summary>

@@ -80,7 +80,9 @@ namespace MediaCenter.Wpf
                 if (_screensaverPhotoPool.Count == 0)
                 {
                     // Photos from the library first, then the art of whatever is queued.
-                    _screensaverPhotoPool.AddRange(LoadLibraryItemsFromHost("PHOTOS", string.Empty, string.Empty).Select(item => item.Thumb).Where(thumb => !string.IsNullOrWhiteSpace(thumb)));
+                    _screensaverPhotoPool.AddRange(LoadLibraryItemsFromHost("PHOTOS", string.Empty, string.Empty)
+                        .Select(item => item.Thumb)
+                        .Where(thumb => !string.IsNullOrWhiteSpace(thumb)));
                     if (_screensaverPhotoPool.Count == 0)
                     {
                         _screensaverPhotoPool.AddRange(_activePlaylistItems.Select(item => item.Thumb).Where(thumb => !string.IsNullOrWhiteSpace(thumb)));
@@ -98,7 +100,17 @@ namespace MediaCenter.Wpf
                     var bar = new Border { Width = barWidth * 0.8, Height = 18, CornerRadius = new CornerRadius(barWidth * 0.2), Background = Brushes.White };
                     Canvas.SetLeft(bar, (width - (barWidth * _audioSpectrumLevels.Length)) / 2 + (i * barWidth));
                     Canvas.SetTop(bar, (height * 0.8) - 18);
-                    AddScreensaverVisual(new ScreensaverVisualState { Element = bar, AnimateHeight = true, UseSpectrum = true, UseSpectrumOpacity = true, SpectrumIndex = i, BaseValue = 18, Amplitude = height * 0.55, AnchorBottom = height * 0.8 });
+                    AddScreensaverVisual(new ScreensaverVisualState
+                    {
+                        Element = bar,
+                        AnimateHeight = true,
+                        UseSpectrum = true,
+                        UseSpectrumOpacity = true,
+                        SpectrumIndex = i,
+                        BaseValue = 18,
+                        Amplitude = height * 0.55,
+                        AnchorBottom = height * 0.8
+                    });
                 }
             }
             else if (style == 2)
@@ -107,15 +119,51 @@ namespace MediaCenter.Wpf
                 for (var i = 0; i < 12; i++)
                 {
                     var scale = new ScaleTransform(1, 1);
-                    var dot = new Border { Width = 34, Height = 34, CornerRadius = new CornerRadius(17), Background = Brushes.White, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = scale, Effect = new DropShadowEffect { BlurRadius = 24, ShadowDepth = 0, Color = Colors.White } };
+                    var dot = new Border
+                    {
+                        Width = 34,
+                        Height = 34,
+                        CornerRadius = new CornerRadius(17),
+                        Background = Brushes.White,
+                        RenderTransformOrigin = new Point(0.5, 0.5),
+                        RenderTransform = scale,
+                        Effect = new DropShadowEffect
+                        {
+                            BlurRadius = 24,
+                            ShadowDepth = 0,
+                            Color = Colors.White
+                        }
+                    };
                     var radius = 0.18 + (0.06 * (i % 3));
-                    AddScreensaverVisual(new ScreensaverVisualState { Element = dot, Orbital = true, OrbitCenterX = width / 2, OrbitCenterY = height / 2, OrbitRadiusX = width * radius, OrbitRadiusY = height * radius, Speed = 0.3 + (0.05 * (i % 4)), Phase = i * Math.PI / 6, UseSpectrumOpacity = true, SpectrumIndex = i * 2, MinOpacity = 0.25, MaxOpacity = 1.0, ScaleTransform = scale });
+                    AddScreensaverVisual(new ScreensaverVisualState
+                    {
+                        Element = dot,
+                        Orbital = true,
+                        OrbitCenterX = width / 2,
+                        OrbitCenterY = height / 2,
+                        OrbitRadiusX = width * radius,
+                        OrbitRadiusY = height * radius,
+                        Speed = 0.3 + (0.05 * (i % 4)),
+                        Phase = i * Math.PI / 6,
+                        UseSpectrumOpacity = true,
+                        SpectrumIndex = i * 2,
+                        MinOpacity = 0.25,
+                        MaxOpacity = 1.0,
+                        ScaleTransform = scale
+                    });
                 }
             }
             else
             {
                 // The playing title drifts gently up and down in the middle of the screen.
-                var caption = new TextBlock { Text = _mediaControlsTitle.Text, FontSize = 54, Foreground = Brushes.White, Width = width, TextAlignment = TextAlignment.Center };
+                var caption = new TextBlock
+                {
+                    Text = _mediaControlsTitle.Text,
+                    FontSize = 54,
+                    Foreground = Brushes.White,
+                    Width = width,
+                    TextAlignment = TextAlignment.Center
+                };
                 Canvas.SetLeft(caption, 0);
                 AddScreensaverVisual(new ScreensaverVisualState { Element = caption, BaseValue = height / 2 - 40, Amplitude = 36, Speed = 0.6 });
             }
@@ -161,7 +209,14 @@ namespace MediaCenter.Wpf
             };
             Canvas.SetLeft(photo, _random.NextDouble() * Math.Max(0, _screensaverCanvas.ActualWidth - photo.Width));
             Canvas.SetTop(photo, _random.NextDouble() * Math.Max(0, _screensaverCanvas.ActualHeight - photo.Height));
-            AddScreensaverVisual(new ScreensaverVisualState { Element = photo, AnimateOpacity = true, StartUtc = DateTime.UtcNow, DurationSeconds = 9, ScaleTransform = scale });
+            AddScreensaverVisual(new ScreensaverVisualState
+            {
+                Element = photo,
+                AnimateOpacity = true,
+                StartUtc = DateTime.UtcNow,
+                DurationSeconds = 9,
+                ScaleTransform = scale
+            });
             StartScreensaverAnimation();
         }
 
@@ -569,9 +624,26 @@ namespace MediaCenter.Wpf
             layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.4, GridUnitType.Star) });
             layout.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            _mediaControlsTitle = new TextBlock { Text = "Nothing Playing", FontSize = 20, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis };
-            _mediaControlsSubtitle = new TextBlock { Text = "Select media to begin playback", FontSize = 14, Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)), TextTrimming = TextTrimming.CharacterEllipsis };
-            layout.Children.Add(new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 16, 0), Children = { _mediaControlsTitle, _mediaControlsSubtitle } });
+            _mediaControlsTitle = new TextBlock
+            {
+                Text = "Nothing Playing",
+                FontSize = 20,
+                Foreground = Brushes.White,
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            _mediaControlsSubtitle = new TextBlock
+            {
+                Text = "Select media to begin playback",
+                FontSize = 14,
+                Foreground = new SolidColorBrush(Color.FromArgb(174, 220, 232, 242)),
+                TextTrimming = TextTrimming.CharacterEllipsis
+            };
+            layout.Children.Add(new StackPanel
+            {
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(8, 0, 16, 0),
+                Children = { _mediaControlsTitle, _mediaControlsSubtitle }
+            });
 
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             _mediaPrevButton = AddMediaControlButton(buttons, "\uE892", false, () => AdvancePlaylist(-1));
@@ -586,20 +658,49 @@ namespace MediaCenter.Wpf
             layout.Children.Add(buttons);
 
             // UpdateMediaProgress sizes the fill from its parent Grid's width.
-            _mediaProgressFill = new Border { Width = 0, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(3), Background = Brushes.White };
+            _mediaProgressFill = new Border
+            {
+                Width = 0,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                CornerRadius = new CornerRadius(3),
+                Background = Brushes.White
+            };
             _mediaCurrentTimeText = new TextBlock { Text = "0:00", FontSize = 13, Foreground = Brushes.White };
             _mediaTotalTimeText = new TextBlock { Text = "0:00", FontSize = 13, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Right };
             var progress = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(22, 0, 22, 0) };
-            progress.Children.Add(new Grid { Height = 6, Background = new SolidColorBrush(Color.FromArgb(50, 255, 255, 255)), Children = { _mediaProgressFill } });
+            progress.Children.Add(new Grid
+            {
+                Height = 6,
+                Background = new SolidColorBrush(Color.FromArgb(50, 255, 255, 255)),
+                Children = { _mediaProgressFill }
+            });
             progress.Children.Add(new Grid { Margin = new Thickness(0, 6, 0, 0), Children = { _mediaCurrentTimeText, _mediaTotalTimeText } });
             Grid.SetColumn(progress, 2);
             layout.Children.Add(progress);
 
             // A 92 px track, as UpdateVolumeVisual expects.
-            _mediaVolumeFill = new Border { Height = 6, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(3), Background = Brushes.White };
-            _mediaVolumeThumb = new Border { Width = 12, Height = 12, HorizontalAlignment = HorizontalAlignment.Left, CornerRadius = new CornerRadius(6), Background = Brushes.White };
+            _mediaVolumeFill = new Border
+            {
+                Height = 6,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                CornerRadius = new CornerRadius(3),
+                Background = Brushes.White
+            };
+            _mediaVolumeThumb = new Border
+            {
+                Width = 12,
+                Height = 12,
+                HorizontalAlignment = HorizontalAlignment.Left,
+                CornerRadius = new CornerRadius(6),
+                Background = Brushes.White
+            };
             var volume = new Grid { Width = 92, Height = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
-            volume.Children.Add(new Border { Height = 6, CornerRadius = new CornerRadius(3), Background = new SolidColorBrush(Color.FromArgb(50, 255, 255, 255)) });
+            volume.Children.Add(new Border
+            {
+                Height = 6,
+                CornerRadius = new CornerRadius(3),
+                Background = new SolidColorBrush(Color.FromArgb(50, 255, 255, 255))
+            });
             volume.Children.Add(_mediaVolumeFill);
             volume.Children.Add(_mediaVolumeThumb);
             Grid.SetColumn(volume, 3);
@@ -677,12 +778,46 @@ namespace MediaCenter.Wpf
             {
                 var index = i;
                 var offset = new TranslateTransform();
-                var knob = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Background = Brushes.White, RenderTransform = offset, Effect = new DropShadowEffect { BlurRadius = 0, ShadowDepth = 0, Color = Colors.White } };
+                var knob = new Border
+                {
+                    Width = 30,
+                    Height = 30,
+                    CornerRadius = new CornerRadius(15),
+                    Background = Brushes.White,
+                    RenderTransform = offset,
+                    Effect = new DropShadowEffect
+                    {
+                        BlurRadius = 0,
+                        ShadowDepth = 0,
+                        Color = Colors.White
+                    }
+                };
                 var valueText = new TextBlock { FontSize = 15, Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center };
                 var track = new Grid { Height = EqTrackHeight + 30, Margin = new Thickness(0, 10, 0, 10) };
-                track.Children.Add(new Border { Width = 4, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255)) });
+                track.Children.Add(new Border
+                {
+                    Width = 4,
+                    CornerRadius = new CornerRadius(2),
+                    Background = new SolidColorBrush(Color.FromArgb(60, 255, 255, 255))
+                });
                 track.Children.Add(knob);
-                var column = new StackPanel { Width = 80, Background = Brushes.Transparent, Children = { valueText, track, new TextBlock { Text = labels[i], FontSize = 15, Foreground = new SolidColorBrush(Color.FromArgb(190, 220, 232, 242)), HorizontalAlignment = HorizontalAlignment.Center } } };
+                var column = new StackPanel
+                {
+                    Width = 80,
+                    Background = Brushes.Transparent,
+                    Children =
+                    {
+                        valueText,
+                        track,
+                        new TextBlock
+                        {
+                            Text = labels[i],
+                            FontSize = 15,
+                            Foreground = new SolidColorBrush(Color.FromArgb(190, 220, 232, 242)),
+                            HorizontalAlignment = HorizontalAlignment.Center
+                        }
+                    }
+                };
                 column.MouseEnter += delegate
                 {
                     _eqFocusedIndex = index;
@@ -712,9 +847,20 @@ namespace MediaCenter.Wpf
 
             var content = new StackPanel();
             content.Children.Add(new TextBlock { Text = "EQUALIZER", FontSize = 26, Foreground = Brushes.White });
-            content.Children.Add(new TextBlock { Text = "LEFT/RIGHT TO CHOOSE A BAND • UP/DOWN TO ADJUST • ENTER ON RESET OR CLOSE", FontSize = 14, Foreground = new SolidColorBrush(Color.FromArgb(160, 220, 232, 242)), Margin = new Thickness(0, 4, 0, 8) });
+            content.Children.Add(new TextBlock
+            {
+                Text = "LEFT/RIGHT TO CHOOSE A BAND • UP/DOWN TO ADJUST • ENTER ON RESET OR CLOSE",
+                FontSize = 14,
+                Foreground = new SolidColorBrush(Color.FromArgb(160, 220, 232, 242)),
+                Margin = new Thickness(0, 4, 0, 8)
+            });
             content.Children.Add(bands);
-            content.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Children = { reset, close } });
+            content.Children.Add(new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                Children = { reset, close }
+            });
             UpdateEqVisuals();
             return new Border
             {
@@ -729,14 +875,6 @@ namespace MediaCenter.Wpf
                 Child = content
             };
         }
-
-        /// <summary>
-        /// The knob travel for the ±12 dB range: 7 px a decibel, 0 dB at the track centre. It is
-        /// short enough that the bands, RESET and CLOSE fit in the 430 px drawer: inside its
-        /// 18 + 18 padding and 1 px border, title 35 + hint 31 + value 20 + track 198 + margin 20
-        /// + label 20 + buttons 56 = 380 of 392 px.
-        /// </summary>
-        private const double EqTrackHeight = 168;
 
         private void UpdateEqVisuals()
         {
@@ -793,7 +931,14 @@ namespace MediaCenter.Wpf
             layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
             layout.Children.Add(new TextBlock { Text = "QUEUE", FontSize = 30, Foreground = Brushes.White });
-            var hint = new TextBlock { Text = "UP/DOWN TO MOVE • ENTER TO PLAY • DELETE TO REMOVE • LEFT TO CLOSE", FontSize = 13, TextWrapping = TextWrapping.Wrap, Foreground = new SolidColorBrush(Color.FromArgb(160, 220, 232, 242)), Margin = new Thickness(0, 4, 0, 16) };
+            var hint = new TextBlock
+            {
+                Text = "UP/DOWN TO MOVE • ENTER TO PLAY • DELETE TO REMOVE • LEFT TO CLOSE",
+                FontSize = 13,
+                TextWrapping = TextWrapping.Wrap,
+                Foreground = new SolidColorBrush(Color.FromArgb(160, 220, 232, 242)),
+                Margin = new Thickness(0, 4, 0, 16)
+            };
             Grid.SetRow(hint, 1);
             layout.Children.Add(hint);
             Grid.SetRow(_queueDrawerScrollViewer, 2);
@@ -1496,7 +1641,8 @@ namespace MediaCenter.Wpf
                 _searchKeyboardWindow.Content = _searchKeyboardBorder;
             }
 
-            var topLeft = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(_searchKeyboardAnchor.PointToScreen(new Point(0, 0)));
+            var topLeft = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice
+                .Transform(_searchKeyboardAnchor.PointToScreen(new Point(0, 0)));
             _searchKeyboardWindow.Left = topLeft.X;
             _searchKeyboardWindow.Top = topLeft.Y;
             _searchKeyboardWindow.Width = _searchKeyboardAnchor.ActualWidth;
