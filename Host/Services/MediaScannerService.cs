@@ -13,6 +13,7 @@ using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using MediaCenter.Host.Models;
 using Microsoft.Data.Sqlite;
 
@@ -218,8 +219,19 @@ namespace MediaCenter.Host.Services
                     // A lookup with the parsed year is tried first; if it returns nothing, a
                     // second request without the year catches titles whose folder year differs
                     // from the database year. Each item can therefore cost two HTTP calls.
-                    var data = TryFetchMovieMetadata(client, config.OmdbApiKey, lookup.Title, lookup.Year)
-                        ?? TryFetchMovieMetadata(client, config.OmdbApiKey, lookup.Title, null);
+                    OmdbMovieResponse data;
+                    try
+                    {
+                        data = TryFetchMovieMetadata(client, config.OmdbApiKey, lookup.Title, lookup.Year)
+                            ?? TryFetchMovieMetadata(client, config.OmdbApiKey, lookup.Title, null);
+                    }
+                    catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+                    {
+                        // An unreachable service, a timeout or a rejected key is not a miss, so the
+                        // item keeps the metadata it has.
+                        Log("OMDb lookup failed for " + item.Path + ": " + ex.Message);
+                        continue;
+                    }
 
                     if (data == null)
                     {
@@ -1091,7 +1103,7 @@ VALUES ($section, $kind, $key, $title, $summary, $year, $genres, $source, $sourc
                     return result;
                 }
             }
-            catch
+            catch (Exception ex) when (!(ex is HttpRequestException || ex is TaskCanceledException))
             {
                 return null;
             }

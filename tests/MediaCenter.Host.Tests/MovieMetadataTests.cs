@@ -86,6 +86,12 @@ public sealed class MovieMetadataTests : IDisposable
         File.Delete(Path.Combine(root.Media, "movies", "Nothing Like It.mkv"));
         root.Run(_environment, "scan", "movies");
         Assert.Null(command.ExecuteScalar());
+
+        // An unreachable service is not a miss: the movies keep what the last lookup stored.
+        _stub.Kill();
+        _stub.WaitForExit();
+        movies = ListMovies(root, root.Run(_environment, "scan", "movies"));
+        Assert.Equal("Heat", movies["Heat (1995) (DVD)"].GetProperty("canonical_title").GetString());
     }
 
     [Fact]
