@@ -138,12 +138,11 @@ namespace MediaCenter.Wpf
         }
 
         /// <summary>
-        /// Loads the weather synchronously on the calling thread. Every failure path returns a
-        /// fallback snapshot, so the layout is always built.
+        /// Lays out the snapshot that OpenScreen loaded off the UI thread. Every failure path of
+        /// the load returns a fallback snapshot, so the layout is always built.
         /// </summary>
-        private UIElement BuildWeatherScreen()
+        private UIElement BuildWeatherScreen(WeatherSnapshot snapshot)
         {
-            WeatherSnapshot snapshot = LoadWeatherSnapshot();
             Grid grid = new Grid { Margin = new Thickness(0, 8, 0, 0) };
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -351,8 +350,8 @@ namespace MediaCenter.Wpf
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "GET";
-            // A 10 second timeout per request. This runs on the calling thread, so the weather
-            // screen can take up to twice this long to build.
+            // A 10 second timeout per request, so the weather screen can take up to twice this long
+            // to load.
             request.Timeout = 10000;
             request.UserAgent = "MediaCenter-WPF";
             request.KeepAlive = false;
