@@ -719,8 +719,9 @@ public partial class MainWindow : Window
     {
         if (_settingsScreensaverOptionIndex == 0)
         {
-            // Treated as set rather than toggle: right or Enter turns it on, left turns it off.
-            _localConfig.MusicScreensaver = direction >= 0;
+            // Two values, so each step toggles it, wrapping as the other options do: Enter or a
+            // click turns it off again once it is on.
+            _localConfig.MusicScreensaver = !_localConfig.MusicScreensaver;
             SaveLocalConfig();
             UpdateSettingsScreenVisuals();
             RestartScreensaverTimer();
