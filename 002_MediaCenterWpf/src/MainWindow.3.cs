@@ -160,8 +160,8 @@ namespace MediaCenter.Wpf
             playButton.Margin = new Thickness(0, 34, 0, 14);
             playButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             RegisterLibraryDetailActionButton(playButton);
-            // Closure class t plays the whole list as audio, as a row click does.
-            playButton.MouseLeftButtonUp += new t { ey = this, section = section }.ez;
+            // PlayAllClickHandler plays the whole list as audio, as a row click does.
+            playButton.MouseLeftButtonUp += new PlayAllClickHandler { window = this, section = section }.HandleClick;
             leftColumn.Children.Add(playButton);
 
             Grid.SetColumn(leftColumn, 0);

@@ -579,11 +579,11 @@ namespace MediaCenter.Wpf {
 
         /// <summary>
         /// NAudio may raise this off the UI thread, so the work is marshalled to the dispatcher,
-        /// where closure class x handles it: an error stops everything, and only a track that
+        /// where AudioPlaybackStoppedHandler handles it: an error stops everything, and only a track that
         /// played to its end advances the playlist.
         /// </summary>
         private void HandleAudioPlaybackStopped(object sender, StoppedEventArgs e) {
-            this.Dispatcher.BeginInvoke(new Action(new x { fj = this, e = e }.fk), DispatcherPriority.Background);
+            this.Dispatcher.BeginInvoke(new Action(new AudioPlaybackStoppedHandler { window = this, e = e }.Handle), DispatcherPriority.Background);
         }
 
         /// <summary>

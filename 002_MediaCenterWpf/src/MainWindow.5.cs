@@ -652,10 +652,10 @@ namespace MediaCenter.Wpf
                     Child = content
                 };
 
-                // Hover and click first take focus off the screensaver options (closure y).
-                y rowHandlers = new y { fl = this, rowIndex = rowIndex };
-                border.MouseEnter += rowHandlers.fm;
-                border.MouseLeftButtonUp += rowHandlers.fn;
+                // Hover and click first take focus off the screensaver options (SettingsRowHandlers).
+                SettingsRowHandlers rowHandlers = new SettingsRowHandlers { window = this, rowIndex = rowIndex };
+                border.MouseEnter += rowHandlers.HandleMouseEnter;
+                border.MouseLeftButtonUp += rowHandlers.HandleClick;
 
                 _settingsRowBorders.Add(border);
                 _settingsValueTexts.Add(valueText);

@@ -826,7 +826,7 @@ public partial class MainWindow : Window
             BeginScanStatusPolling();
             // The scan runs on a pool thread so the UI stays responsive; code after the await
             // resumes on the UI thread, where the status text and visuals can be updated.
-            _statusText.Text = await Task.Run<string>(ch);
+            _statusText.Text = await Task.Run<string>(RunLibraryScan);
             _scanInProgress = false;
             EndScanStatusPolling();
             // The user may have moved to a library screen while the scan ran; it shows the new
@@ -850,7 +850,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// The library scan, run on a pool thread: it touches no UI and returns the status line.
     /// </summary>
-    private string ch()
+    private string RunLibraryScan()
     {
         var commandResult = RunHostProcess("scan");
         if (commandResult.ExitCode != 0)

@@ -567,7 +567,7 @@ namespace MediaCenter.Wpf
         }
 
         /// <summary>
-        /// A short pop of the card; the settle back is closure class af, run once by a one-shot
+        /// A short pop of the card; the settle back is CardSettleTimerHandler, run once by a one-shot
         /// timer when the pop has ended.
         /// </summary>
         private void AnimateSelectedCard()
@@ -581,7 +581,7 @@ namespace MediaCenter.Wpf
             AnimateDouble(_selectedCardScale, ScaleTransform.ScaleYProperty, 1.06, 120);
             AnimateDouble(_selectedCardTranslate, TranslateTransform.YProperty, -8.0, 120);
             DispatcherTimer settleTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(120) };
-            settleTimer.Tick += new af { gp = this, settleTimer = settleTimer }.gq;
+            settleTimer.Tick += new CardSettleTimerHandler { window = this, settleTimer = settleTimer }.HandleTick;
             settleTimer.Start();
         }
 

@@ -1218,16 +1218,16 @@ namespace MediaCenter.Wpf
             Grid.SetColumn(textPanel, 1);
             grid.Children.Add(textPanel);
 
-            // Closure class ae holds both click handlers. The remove click is marked handled, so it
+            // QueueRowHandlers holds both click handlers. The remove click is marked handled, so it
             // does not also reach the row and play the entry that moved into this index.
-            var handlers = new ae { gm = this, item = item, index = index };
+            var handlers = new QueueRowHandlers { window = this, item = item, index = index };
             var removeButton = BuildMediaControlButton("\uE711", 38, false);
-            removeButton.MouseLeftButtonUp += handlers.gn;
+            removeButton.MouseLeftButtonUp += handlers.HandleRemoveClick;
             Grid.SetColumn(removeButton, 2);
             grid.Children.Add(removeButton);
 
             row.Child = grid;
-            row.MouseLeftButtonUp += handlers.go;
+            row.MouseLeftButtonUp += handlers.HandleRowClick;
 
             _queueDrawerRows.Add(row);
             return row;
