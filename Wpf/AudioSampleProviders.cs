@@ -60,7 +60,7 @@ namespace MediaCenter.Wpf
                     }
                     // Boosted bands can push the sum past full scale; clamping to [-1, 1] keeps
                     // the float output in range.
-                    buffer[sampleIndex] = (float)Math.Max(-1.0f, Math.Min(1.0f, sample));
+                    buffer[sampleIndex] = Math.Max(-1.0f, Math.Min(1.0f, sample));
                 }
             }
             return samplesRead;

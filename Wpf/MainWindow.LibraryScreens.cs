@@ -600,8 +600,8 @@ namespace MediaCenter.Wpf
             _moviePlayer.MediaOpened += delegate(object s, RoutedEventArgs e)
             {
                 AppendUiLog("video opened: " + (_moviePlayer.Source == null ? "" : _moviePlayer.Source.ToString()));
-                // The chrome flag is set to true just before HideVideoPlaybackChrome is called.
-                // The hide step presumably acts on this flag, so this order lets it run in full.
+                // The chrome flag is set to true just before HideVideoPlaybackChrome is called,
+                // which returns early unless the chrome is visible, so the hide runs in full.
                 _playbackChromeVisible = true;
                 HideScreensaverOverlay();
                 _moviePlayer.Play();

@@ -285,7 +285,7 @@ namespace MediaCenter.Wpf {
             if (label == "#") return 0;
             // Letters map to 1 to 26 after the "#" slot at 0. For example, "C" gives 'C' - 'A' + 1
             // = 3.
-            return (int)(char.ToUpperInvariant(label[0]) - 'A' + 1);
+            return char.ToUpperInvariant(label[0]) - 'A' + 1;
         }
 
         /// <summary>

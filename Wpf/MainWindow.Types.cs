@@ -24,7 +24,7 @@ namespace MediaCenter.Wpf
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class ChromeOverlayWindow : Window
+        private sealed class ChromeOverlayWindow : Window
         {
             private enum WindowCompositionAttribute
             {
