@@ -120,7 +120,7 @@ namespace MediaCenter.Wpf
         private readonly int[] _binMap;
         private int _fftPos;
         private readonly int _fftLength;
-        private readonly int _m;
+        private readonly int _fftExponent;
 
         public SpectrumSampleProvider(NAudio.Wave.ISampleProvider source, Action<float[]> callback, int fftLength = 2048, int outputBands = 32)
         {
@@ -130,9 +130,9 @@ namespace MediaCenter.Wpf
             _channels = Math.Max(1, WaveFormat.Channels);
             _sampleRate = WaveFormat.SampleRate;
             _fftLength = fftLength;
-            // The FFT needs a power-of-two length; any other fftLength makes _m describe a shorter
-            // transform than the buffer.
-            _m = (int)Math.Log(fftLength, 2.0);
+            // The FFT needs a power-of-two length; any other fftLength makes _fftExponent describe a
+            // shorter transform than the buffer.
+            _fftExponent = (int)Math.Log(fftLength, 2.0);
             _fftBuffer = new NAudio.Dsp.Complex[fftLength];
             // At least 8 bands are produced whatever outputBands is.
             _levels = new float[Math.Max(8, outputBands)];
@@ -192,7 +192,7 @@ namespace MediaCenter.Wpf
             // The transform is done in place, so it runs on a copy and leaves the buffer alone.
             NAudio.Dsp.Complex[] copy = new NAudio.Dsp.Complex[_fftLength];
             Array.Copy(_fftBuffer, copy, _fftLength);
-            NAudio.Dsp.FastFourierTransform.FFT(true, _m, copy);
+            NAudio.Dsp.FastFourierTransform.FFT(true, _fftExponent, copy);
             for (int level = 0; level < _levels.Length; level++)
             {
                 // Each band spans from the previous band's edge up to its own edge, both ends
